@@ -58,6 +58,11 @@ namespace Dravanix.Core.PreRaid
         {
         }
 
+        [Conditional("DRAVANIX_PRERAID_DIAGNOSTICS")]
+        internal static void LogCharacterUiTrace(string message)
+        {
+        }
+
         /// <summary>
         /// Warnings are always logged but silently dropped while the plugin instance is null.
         /// </summary>

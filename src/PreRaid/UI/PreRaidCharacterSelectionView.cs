@@ -1887,6 +1887,27 @@ namespace Dravanix.Core.PreRaid.UI
             return "(" + value.x.ToString("0.0") + "," + value.y.ToString("0.0") + ")";
         }
 
+        private static string FormatFloat(float value)
+        {
+            return value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>Product of the CanvasGroup alphas from the graphic up, stopping at ignoreParentGroups.</summary>
+        private static float GetEffectiveCanvasGroupAlpha(Graphic graphic)
+        {
+            float alpha = 1f;
+            foreach (CanvasGroup group in graphic.GetComponentsInParent<CanvasGroup>(true))
+            {
+                alpha *= group.alpha;
+                if (group.ignoreParentGroups)
+                {
+                    break;
+                }
+            }
+
+            return alpha;
+        }
+
         /// <summary>
         /// Runs at most once per integration. The flag is cleared only by
         /// RestoreNativeSelectionVisualIntegration, so repeated ApplySettings calls do not

@@ -3,6 +3,7 @@ using EFT.UI;
 using Dravanix.Core.Main.Utils;
 using Dravanix.Core.Networking.Models.Party;
 using Dravanix.Core.Networking.Party;
+using Dravanix.Core.UI.Patches.MatchmakerAcceptScreen;
 using Dravanix.Core.UI.Custom;
 using HarmonyLib;
 using SPT.Reflection.Patching;

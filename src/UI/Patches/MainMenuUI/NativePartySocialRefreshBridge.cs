@@ -3,6 +3,7 @@ using ChatShared;
 using EFT;
 using EFT.UI.Chat;
 using Dravanix.Core.Main.Utils;
+using Dravanix.Core.UI.Patches.MatchmakerAcceptScreen;
 using HarmonyLib;
 using SPT.Reflection.Patching;
 using System;
