@@ -1,0 +1,11 @@
+namespace Dravanix.Core.UI
+{
+    public static class DravanixUIGlobals
+    {
+        public enum EDravanixPlayerPresence
+        {
+            IN_MENU,
+            IN_STASH
+        }
+    }
+}

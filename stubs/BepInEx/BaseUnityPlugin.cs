@@ -1,0 +1,38 @@
+// Stand-in for BepInEx (the plug-in loader): the plug-in base class and its attribute.
+using System;
+using System.Reflection;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            this.Version = Version;
+        }
+
+        public string GUID { get; }
+
+        public string Name { get; }
+
+        public string Version { get; }
+    }
+
+    public abstract class BaseUnityPlugin : MonoBehaviour
+    {
+        protected BaseUnityPlugin()
+        {
+            Logger = new ManualLogSource(GetType().GetCustomAttribute<BepInPlugin>()?.Name ?? GetType().Name);
+        }
+
+        public ConfigFile Config { get; } = new ConfigFile();
+
+        protected ManualLogSource Logger { get; }
+    }
+}
