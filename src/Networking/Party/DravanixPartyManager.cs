@@ -7,6 +7,8 @@ using EFT;
 using EFT.Communications;
 using Diz.Utils;
 using Dravanix.Core.Main.Utils;
+using Dravanix.Core.Modding;
+using Dravanix.Core.Modding.Events;
 using Dravanix.Core.Networking.Http;
 using Dravanix.Core.Networking.Models.Headless;
 using Dravanix.Core.Networking.Models.Party;
@@ -214,6 +216,7 @@ namespace Dravanix.Core.Networking.Party
                 // Accepting one invite moves the player into that party, so all pending invites
                 // are discarded, not only the accepted one.
                 ClearPendingInvites();
+                DravanixEventDispatcher.DispatchEvent(new DravanixPartyInviteAcceptedEvent(CurrentParty));
                 onSuccess?.Invoke();
             }, failureCallback: onFailure);
         }
@@ -223,13 +226,19 @@ namespace Dravanix.Core.Networking.Party
             RunAction("decline party invite", () => DravanixRequestHandler.DeclinePartyInvite(partyId), successCallback: () =>
             {
                 RemovePendingInvite(partyId);
+                DravanixEventDispatcher.DispatchEvent(new DravanixPartyInviteDeclinedEvent(partyId));
                 onSuccess?.Invoke();
             }, failureCallback: onFailure);
         }
 
         public void LeaveParty(Action onSuccess = null, Action<string> onFailure = null)
         {
-            RunAction("leave party", DravanixRequestHandler.LeaveParty, clearPartyOnNull: true, onSuccess, onFailure);
+            string partyId = CurrentParty?.PartyId;
+            RunAction("leave party", DravanixRequestHandler.LeaveParty, clearPartyOnNull: true, () =>
+            {
+                DravanixEventDispatcher.DispatchEvent(new DravanixPartyLeftEvent(partyId));
+                onSuccess?.Invoke();
+            }, onFailure);
         }
 
         public void DisbandParty(Action onSuccess = null, Action<string> onFailure = null)
@@ -414,6 +423,7 @@ namespace Dravanix.Core.Networking.Party
 
             DravanixGlobals.LogInfo("[Dravanix Party] " + _lastStatusMessage);
             NativePartyPresentationBridge.QueueIncomingInvite(notification);
+            DravanixEventDispatcher.DispatchEvent(new DravanixPartyInviteReceivedEvent(notification.Invite));
         }
 
         public void HandleStateChanged(PartyStateChangedNotification notification)
@@ -439,6 +449,7 @@ namespace Dravanix.Core.Networking.Party
             NativePartyPresentationBridge.QueuePartyRefresh(notification.Party);
             PartyReadyUpBridge.QueuePartyState(notification.Party);
             PartyReadyPortraitBridge.QueuePartyState(notification.Party);
+            DravanixEventDispatcher.DispatchEvent(new DravanixPartyUpdatedEvent(notification.Party));
         }
 
         public void HandleRaidPreparationStarted(
@@ -513,6 +524,7 @@ namespace Dravanix.Core.Networking.Party
             NativePartyPresentationBridge.QueuePartyRefresh(null);
             PartyReadyUpBridge.QueuePartyState(null);
             PartyReadyPortraitBridge.QueuePartyState(null);
+            DravanixEventDispatcher.DispatchEvent(new DravanixPartyDisbandedEvent(notification.PartyId));
         }
 
         public void CommitLocalRaidLaunch(int revision)
