@@ -832,6 +832,12 @@ internal sealed class PreRaidLocationSelectionView : MonoBehaviour
         BindSetting(settings.PreRaidCharacterUiScale);
         BindSetting(settings.PreRaidCharacterUiXOffset);
         BindSetting(settings.PreRaidCharacterUiYOffset);
+        BindSetting(settings.PreRaidCharacterUiEnabled);
+        BindSetting(settings.PreRaidBackXOffset);
+        BindSetting(settings.PreRaidBackYOffset);
+        BindSetting(settings.PreRaidNextXOffset);
+        BindSetting(settings.PreRaidNextYOffset);
+        BindSetting(settings.PreRaidNextScale);
         BindSetting(settings.PreRaidHeaderXOffset);
         BindSetting(settings.PreRaidHeaderYOffset);
         BindSetting(settings.PreRaidHeaderScale);
@@ -953,6 +959,12 @@ internal sealed class PreRaidLocationSelectionView : MonoBehaviour
             UnbindSetting(settings.PreRaidCharacterUiScale);
             UnbindSetting(settings.PreRaidCharacterUiXOffset);
             UnbindSetting(settings.PreRaidCharacterUiYOffset);
+            UnbindSetting(settings.PreRaidCharacterUiEnabled);
+            UnbindSetting(settings.PreRaidBackXOffset);
+            UnbindSetting(settings.PreRaidBackYOffset);
+            UnbindSetting(settings.PreRaidNextXOffset);
+            UnbindSetting(settings.PreRaidNextYOffset);
+            UnbindSetting(settings.PreRaidNextScale);
             UnbindSetting(settings.PreRaidHeaderXOffset);
             UnbindSetting(settings.PreRaidHeaderYOffset);
             UnbindSetting(settings.PreRaidHeaderScale);
@@ -1074,6 +1086,14 @@ internal sealed class PreRaidLocationSelectionView : MonoBehaviour
 
     private void OnSettingChanged(object sender, EventArgs e)
     {
+        // Turning the feature off tears the view down; OnDestroy restores the stock screen.
+        if (DravanixPlugin.Instance?.Settings?.PreRaidCharacterUiEnabled?.Value == false)
+        {
+            Destroy(_root);
+            Destroy(this);
+            return;
+        }
+
         ApplySettings();
     }
 

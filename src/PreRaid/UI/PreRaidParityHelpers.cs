@@ -748,7 +748,8 @@ namespace Dravanix.Core.PreRaid.UI
 
         private static void RestorePreservedTransform(PreservedTransform state)
         {
-            if (state == null || state.Transform == null || state.OriginalParent == null)
+            // A real null parent is the scene root; a destroyed one compares equal to null but is not.
+            if (state == null || state.Transform == null || (state.OriginalParent == null && state.OriginalParent is not null))
             {
                 return;
             }
@@ -757,6 +758,10 @@ namespace Dravanix.Core.PreRaid.UI
             // last sibling slot. If the original parent is gone, the transform is left under the
             // host, and the host is destroyed later.
             state.Transform.SetParent(state.OriginalParent, true);
+            if (state.OriginalParent is null)
+            {
+                return;
+            }
             int maxSibling = Math.Max(0, state.OriginalParent.childCount - 1);
             state.Transform.SetSiblingIndex(Math.Min(state.OriginalSiblingIndex, maxSibling));
         }
