@@ -3,6 +3,7 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Comfort.Common;
+using Diz.Utils;
 using EFT;
 using EFT.Bots;
 using EFT.UI;
@@ -108,7 +109,8 @@ namespace EFT.UI.Matchmaker
         public void Awake()
         {
             _acceptButton?.OnClick.AddListener(() => method_22().HandleExceptions());
-            _backButton?.OnClick.AddListener(Close);
+            // BACK leaves on the next frame, after every BACK listener has run.
+            _backButton?.OnClick.AddListener(() => AsyncWorker.RunInMainTread(Close));
         }
 
         public void Show(RaidSettings raidSettings)
@@ -162,6 +164,12 @@ namespace EFT.UI.Matchmaker
 
         public Task Show(MatchmakerPlayerControllerClass matchmaker, RaidSettings raidSettings, GroupPlayerViewModelClass player)
         {
+            // The member's model is rendered into the model view.
+            if (_playerModelView == null)
+            {
+                throw new System.InvalidOperationException("The preview has no model view.");
+            }
+
             groupPlayerViewModelClass_0 = player;
             gameObject.SetActive(true);
             return Task.CompletedTask;

@@ -198,6 +198,9 @@ namespace EFT
             StartedRaid = _raidSettings;
             return Task.CompletedTask;
         }
+
+        /// <summary>The game's end of the raid <see cref="method_41"/> started, before it goes back to the menu.</summary>
+        public void EndRaid() => StartedRaid = null;
     }
 }
 

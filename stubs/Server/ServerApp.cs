@@ -163,6 +163,8 @@ namespace StandInServer
         private readonly Dictionary<string, WebSocket> _requesterSockets = [];
         private readonly Dictionary<string, string> _presence = [];
         private readonly Dictionary<string, Match> _matches = [];
+        /// <summary>Ready matches not yet told to their requester: session id to match id.</summary>
+        private readonly Dictionary<string, string> _matchReady = [];
         private int _revision;
 
         public bool IsConnected(string session)
@@ -242,7 +244,14 @@ namespace StandInServer
             lock (_sync)
             {
                 sockets[session] = socket;
-                PushStateOf(session);
+                if (sockets == _requesterSockets)
+                {
+                    PushMatchReady(session);
+                }
+                else
+                {
+                    PushStateOf(session);
+                }
             }
 
             try
@@ -264,8 +273,11 @@ namespace StandInServer
                 if (sockets.GetValueOrDefault(session) == socket)
                 {
                     sockets.Remove(session);
-                    _presence.Remove(session);
-                    PushStateOf(session);
+                    if (sockets == _sockets)
+                    {
+                        _presence.Remove(session);
+                        PushStateOf(session);
+                    }
                 }
             }
         }
@@ -540,9 +552,19 @@ namespace StandInServer
             // As the headless client would once its raid is loaded, the requester is told the match is ready.
             string matchId = Guid.NewGuid().ToString("N");
             _matches[matchId] = new Match(party.PartyId, headless, body.Revision);
-            Push(session, "headlessMatchReady", new { matchId }, _requesterSockets);
+            _matchReady[session] = matchId;
+            PushMatchReady(session);
 
             return Ok(party);
+        }
+
+        /// <summary>Tells the requester its match is ready once its requester socket is open.</summary>
+        private void PushMatchReady(string session)
+        {
+            if (_requesterSockets.ContainsKey(session) && _matchReady.Remove(session, out string matchId))
+            {
+                Push(session, "headlessMatchReady", new { matchId }, _requesterSockets);
+            }
         }
 
         private object LaunchReady(Party party, string matchId)

@@ -159,7 +159,10 @@ namespace Dravanix.Core.Tests
             if (pluginLeads)
             {
                 s.Manager.Invite(other);
-                s.Other.Post("party/accept", new { partyId = (string)s.Other.Next("partyInviteReceived")["invite"]["partyId"] });
+                string partyId = (string)s.Other.Next("partyInviteReceived")["invite"]["partyId"];
+                // The invite's answer (one member) must land before the accept's push (two), or it overwrites it.
+                Wait(() => s.Manager.CurrentParty != null);
+                s.Other.Post("party/accept", new { partyId });
             }
             else
             {

@@ -29,8 +29,11 @@ namespace Dravanix.Core.Tests
         public static readonly List<string> Events = [];
         private static bool _subscribed;
         private readonly ServerApp _server;
+        private readonly string _host;
+        private RawSession _otherRequester;
 
-        public PartyStandIn(string pluginSession)
+        /// <param name="serverArgs">More server arguments, e.g. "--headless", "alias=sessionId".</param>
+        public PartyStandIn(string pluginSession, params string[] serverArgs)
         {
             string host = "http://127.0.0.1:" + FreePort();
             string profiles = Path.GetTempFileName();
@@ -39,7 +42,8 @@ namespace Dravanix.Core.Tests
                 new { sessionId = A, accountId = AccountA, profileId = "profile-a", nickname = "Alder", level = 10, side = "Usec", friends = new[] { AccountB } },
                 new { sessionId = B, accountId = AccountB, profileId = "profile-b", nickname = "Birch", level = 20, side = "Bear", friends = new[] { AccountA } }
             }));
-            _server = ServerApp.Start("--port", new Uri(host).Port.ToString(), "--profiles", profiles);
+            _server = ServerApp.Start(["--port", new Uri(host).Port.ToString(), "--profiles", profiles, .. serverArgs]);
+            _host = host;
             RequestHandler.Host = host;
             RequestHandler.SessionId = pluginSession;
             _ = TestHost.Plugin;
@@ -55,6 +59,9 @@ namespace Dravanix.Core.Tests
         public DravanixPartyManager Manager => DravanixPartyManager.EnsureCreated();
 
         public RawSession Other { get; }
+
+        /// <summary>The other session's headless-requester websocket, opened on first use.</summary>
+        public RawSession OtherRequester => _otherRequester ??= new RawSession(_host, RequestHandler.SessionId == A ? B : A, "ws/requester");
 
         /// <summary>Forgets the events and warning toasts seen so far.</summary>
         public static void ClearRecords()
@@ -107,6 +114,7 @@ namespace Dravanix.Core.Tests
         public void Dispose()
         {
             Other.Dispose();
+            _otherRequester?.Dispose();
             _server.Dispose();
         }
 
@@ -152,11 +160,11 @@ namespace Dravanix.Core.Tests
         private readonly BlockingCollection<JObject> _messages = [];
         private readonly string _host;
 
-        public RawSession(string host, string sessionId)
+        public RawSession(string host, string sessionId, string socketPath = "ws")
         {
             _host = host + "/dravanix/";
             _http.DefaultRequestHeaders.Add("SessionId", sessionId);
-            _socket.ConnectAsync(new Uri("ws" + host.Substring(4) + "/dravanix/ws?sessionId=" + sessionId), default).GetAwaiter().GetResult();
+            _socket.ConnectAsync(new Uri("ws" + host.Substring(4) + "/dravanix/" + socketPath + "?sessionId=" + sessionId), default).GetAwaiter().GetResult();
             Task.Run(ReceiveAsync);
         }
 

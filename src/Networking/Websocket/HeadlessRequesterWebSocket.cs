@@ -1,3 +1,4 @@
+using Diz.Utils;
 using Dravanix.Core.Main.Utils;
 using Dravanix.Core.UI.Patches.MatchmakerAcceptScreen;
 using Newtonsoft.Json.Linq;
@@ -16,10 +17,19 @@ namespace Dravanix.Core.Networking.Websocket
         protected override void OnMessage(string type, JToken data)
         {
             string matchId = (string)data?["matchId"];
-            if (type == "headlessMatchReady" && !PartyReadyUpBridge.TryHandleHeadlessRequesterJoinReady(matchId))
+            if (type != "headlessMatchReady")
             {
-                DravanixGlobals.LogInfo($"[Dravanix Websocket] headless match {matchId} is ready but no party launch claimed it.");
+                return;
             }
+
+            // The party launch and its ready screen live on the main thread.
+            AsyncWorker.RunInMainTread(() =>
+            {
+                if (!PartyReadyUpBridge.TryHandleHeadlessRequesterJoinReady(matchId))
+                {
+                    DravanixGlobals.LogInfo($"[Dravanix Websocket] headless match {matchId} is ready but no party launch claimed it.");
+                }
+            });
         }
     }
 }

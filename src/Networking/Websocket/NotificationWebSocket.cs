@@ -1,3 +1,4 @@
+using Diz.Utils;
 using Dravanix.Core.Networking.Models.Presence;
 using Dravanix.Core.Networking.Party;
 using Dravanix.Core.Networking.Websocket.Notifications;
@@ -36,7 +37,9 @@ namespace Dravanix.Core.Networking.Websocket
                     manager.HandleDisbanded(data.ToObject<PartyDisbandedNotification>());
                     break;
                 case "partyRaidLaunchReady":
-                    PartyReadyUpBridge.HandlePartyRaidLaunchReady(data.ToObject<PartyRaidLaunchReadyNotification>());
+                    // The join continues from the ready screen, on the main thread.
+                    PartyRaidLaunchReadyNotification launchReady = data.ToObject<PartyRaidLaunchReadyNotification>();
+                    AsyncWorker.RunInMainTread(() => PartyReadyUpBridge.HandlePartyRaidLaunchReady(launchReady));
                     break;
                 case "presence":
                     DravanixOnlinePresenceCache.Update(data.ToObject<DravanixPlayerPresence[]>());

@@ -403,9 +403,12 @@ namespace Dravanix.Core.UI.Patches.MatchmakerAcceptScreen
                     ToggleComradePlaceholder(nativeSlots[i], true);
                 }
                 // The signature is stored only when the whole pass reached the end on the current
-                // generation. An interrupted or failed bind will not suppress the next identical
-                // request.
-                _lastNativeGroupBindSignature = bindSignature;
+                // generation with every member's preview in place. An interrupted or failed bind
+                // will not suppress the next identical request.
+                if (ManualComradePreviews.Count == 1 + boundSlotCount)
+                {
+                    _lastNativeGroupBindSignature = bindSignature;
+                }
             }
             catch (Exception ex)
             {
