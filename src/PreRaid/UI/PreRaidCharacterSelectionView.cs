@@ -3129,6 +3129,11 @@ namespace Dravanix.Core.PreRaid.UI
         /// </summary>
         private void InvokeNativeNext()
         {
+            if (!GetNativeNextInteractable())
+            {
+                return;
+            }
+
             TryPrepareSelectedModelForLocation();
 
             // When a DefaultUIButton Next exists it is authoritative; the Unity Button is never
