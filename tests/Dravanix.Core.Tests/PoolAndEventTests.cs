@@ -24,9 +24,11 @@ namespace Dravanix.Core.Tests
         }
 
         [Fact]
-        public void PoolsHoldOnePacketPerIdAndRelease()
+        public void RaidStartFillsThePoolsOnePacketPerIdAndRaidEndReleasesThem()
         {
-            PoolUtils.CreateAll();
+            _ = TestHost.Plugin;
+            var app = new EFT.TarkovApplication { _raidSettings = new EFT.RaidSettings() };
+            app.method_41(null, false);
 
             var common = CommonSubPacketPoolManager.Instance.Pool;
             var firearm = FirearmSubPacketPoolManager.Instance.Pool;
@@ -41,7 +43,7 @@ namespace Dravanix.Core.Tests
             Assert.IsType<ClientExtract>(generic[EGenericSubPacketType.ClientExtract]);
             Assert.IsType<SpawnAI>(generic[EGenericSubPacketType.SpawnAI]);
 
-            PoolUtils.ReleaseAll();
+            app.EndRaid();
             Assert.Empty(common);
             Assert.Empty(firearm);
             Assert.Empty(generic);

@@ -2,13 +2,14 @@ using System.Reflection;
 using Dravanix.Core.Main.Utils;
 using Dravanix.Core.Modding;
 using Dravanix.Core.Modding.Events;
+using Dravanix.Core.Networking.Pooling;
 using EFT;
 using SPT.Reflection.Patching;
 
 namespace Dravanix.Core.UI.Patches
 {
     /// <summary>
-    /// The game starts loading the raid: the client is in raid until the raid ends.
+    /// The game starts loading the raid: the client is in raid, with its sub-packet pools, until the raid ends.
     /// </summary>
     public class TarkovApplication_RaidStart_Patch : ModulePatch
     {
@@ -21,6 +22,7 @@ namespace Dravanix.Core.UI.Patches
         public static void Postfix()
         {
             DravanixGlobals.IsInRaid = true;
+            PoolUtils.CreateAll();
             DravanixEventDispatcher.DispatchEvent(new DravanixRaidStartedEvent());
         }
     }
@@ -39,6 +41,7 @@ namespace Dravanix.Core.UI.Patches
         public static void Postfix()
         {
             DravanixGlobals.IsInRaid = false;
+            PoolUtils.ReleaseAll();
             DravanixEventDispatcher.DispatchEvent(new DravanixGameEndedEvent());
         }
     }
