@@ -45,6 +45,21 @@ namespace UnityEngine
         public static void RunFrame()
         {
             ClaimMainThread(true);
+            // As on Unity's main thread, an await started in a frame resumes in a later frame.
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(FrameContext);
+            try
+            {
+                Frame();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        private static void Frame()
+        {
             Time.frameCount++;
             while (_mainThreadQueue.TryDequeue(out Action action))
             {
@@ -66,6 +81,13 @@ namespace UnityEngine
             FlushDestroyed();
             Guard(Canvas.SendWillRenderCanvases);
             FlushDestroyed();
+        }
+
+        private static readonly SynchronizationContext FrameContext = new MainThreadContext();
+
+        private sealed class MainThreadContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback callback, object state) => PostToMainThread(() => callback(state));
         }
 
         /// <summary>Destroys every live object and clears the queues (between tests).</summary>
