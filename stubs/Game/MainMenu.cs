@@ -340,7 +340,8 @@ public class ContextInteractionsClass(GroupPlayerDataClass data, MatchmakerPlaye
         switch (button)
         {
             case ERaidPlayerButton.Matchmaking_Invite:
-                matchmaker.SendInvite(data.AccountId, false, null);
+                // A menu opened outside the group screen has no matchmaker and sends nothing.
+                matchmaker?.SendInvite(data.AccountId, false, null);
                 break;
             case ERaidPlayerButton.Matchmaking_RemoveFromGroup:
                 matchmaker.RemovePlayerFromGroup(data.AccountId, null);

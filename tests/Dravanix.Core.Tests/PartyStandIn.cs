@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using Dravanix.Core.Modding;
 using Dravanix.Core.Modding.Events;
 using Dravanix.Core.Networking.Party;
+using Dravanix.Core.Networking.Websocket.Notifications;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SPT.Common.Http;
@@ -50,9 +51,11 @@ namespace Dravanix.Core.Tests
             Subscribe();
             Other = new RawSession(host, pluginSession == A ? B : A);
             Wait(() => _server.IsConnected(A) && _server.IsConnected(B));
-            // The manager outlives each server; it is emptied from the new one.
+            // The manager outlives each server: the old one's party ended with it, and the new one's state is read.
+            // Waiting for that read's own status keeps its late answer from overwriting a test's first action.
+            Manager.HandleDisbanded(new PartyDisbandedNotification { PartyId = Manager.CurrentParty?.PartyId });
             Manager.Resync();
-            Wait(() => Manager.CurrentParty == null && Manager.PendingInvites.Length == 0);
+            Wait(() => Manager.LastStatusMessage == "Party state synchronized.");
             ClearRecords();
         }
 

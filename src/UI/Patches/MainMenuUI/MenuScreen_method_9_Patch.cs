@@ -1,4 +1,6 @@
+using EFT;
 using EFT.UI;
+using Dravanix.Core.Main.Utils;
 using Dravanix.Core.Networking.Party;
 using Dravanix.Core.UI.Custom;
 using Dravanix.Core.UI.Patches.MatchmakerAcceptScreen;
@@ -20,12 +22,24 @@ namespace Dravanix.Core.UI.Patches.MainMenuUI
         }
 
         [PatchPostfix]
-        public static void Postfix(bool minimized)
+        public static void Postfix(MenuScreen __instance, bool minimized)
         {
+            // The menu script lives on the menu from its first show, the IMGUI overlay beside it.
+            if (!MainMenuUIScript.Exist)
+            {
+                __instance.gameObject.AddComponent<MainMenuUIScript>();
+                __instance.gameObject.AddComponent<PartyFoundationUIScript>();
+            }
+
             // Presence, party presentation and party resync run only when the menu is shown full
             // size.
             if (!minimized)
             {
+                if (TarkovApplication.Exist(out TarkovApplication application))
+                {
+                    DravanixBackendUtils.Profile = application.Session?.Profile;
+                }
+
                 if (MainMenuUIScript.Exist)
                 {
                     MainMenuUIScript.Instance.UpdatePresence(EDravanixPlayerPresence.IN_MENU);

@@ -604,6 +604,8 @@ namespace Dravanix.Core.UI.Patches.MainMenuUI
             if (nativeList != null)
             {
                 friendsList = nativeList;
+                // Harmony writes __args back over the arguments after the prefix, so the list goes there too.
+                __args[Array.FindIndex(__args, arg => arg is GClass1628<UpdatableChatMember>)] = nativeList;
             }
             else
             {
