@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
+using Dravanix.Core.PreRaid.UI;
 
 namespace Dravanix.Core
 {
@@ -12,12 +13,6 @@ namespace Dravanix.Core
     {
         private const string Character = "PreRaid - Character Selection";
         private const string Location = "PreRaid - Location Selection";
-
-        private static readonly string[] LocationLabels =
-        {
-            "THE LAB", "GROUND ZERO", "WOODS", "STREETS OF TARKOV", "FACTORY", "CUSTOMS",
-            "LIGHTHOUSE", "RESERVE", "THE LABYRINTH", "INTERCHANGE", "SHORELINE", "TERMINAL"
-        };
 
         private readonly ConfigFile _config;
 
@@ -330,7 +325,7 @@ namespace Dravanix.Core
             PreRaidLocationScavModelRoll = Bind(Location, nameof(PreRaidLocationScavModelRoll), 0f);
             PreRaidLocationScavModelScale = Bind(Location, nameof(PreRaidLocationScavModelScale), 1f);
 
-            foreach (string label in LocationLabels)
+            foreach (string label in PreRaidLocationSelectionView.KnownLocationLabels)
             {
                 // TERMINAL's point is hidden by default, as the view's own fallback.
                 PreRaidLocationPointVisible[label] = Bind(Location, $"{nameof(PreRaidLocationPointVisible)} {label}", label != "TERMINAL");

@@ -8,7 +8,7 @@ namespace Dravanix.Core.Main.Utils
     internal static class DravanixBackendUtils
     {
         /// <summary>True on a dedicated headless client, which has no UI.</summary>
-        public static bool IsHeadless { get; internal set; }
+        public static bool IsHeadless { get; }
 
         /// <summary>True while this client is the one that asked a headless client for a raid.</summary>
         public static bool IsHeadlessRequester { get; set; }

@@ -62,7 +62,7 @@ internal sealed class PreRaidLocationSelectionView : MonoBehaviour
     /// Location labels matched case-insensitively against trimmed native text. The count of this
     /// set is also the number of point roots the map must have before its decorations are hidden.
     /// </summary>
-    private static readonly HashSet<string> KnownLocationLabels = new(StringComparer.OrdinalIgnoreCase)
+    internal static readonly HashSet<string> KnownLocationLabels = new(StringComparer.OrdinalIgnoreCase)
     {
         "THE LAB",
         "GROUND ZERO",

@@ -12,9 +12,5 @@ namespace Dravanix.Core.Networking.Models.Presence
 
         [JsonProperty("nickname")]
         public string Nickname { get; set; }
-
-        /// <summary>Where the player is (an EDravanixPlayerPresence name).</summary>
-        [JsonProperty("presence")]
-        public string Presence { get; set; }
     }
 }

@@ -40,34 +40,34 @@ namespace Dravanix.Core.Networking.Packets.FirearmController
 
 namespace Dravanix.Core.Networking.Packets.FirearmController.SubPackets
 {
-    public sealed class ShotInfoPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new ShotInfoPacket(); }
-    public sealed class ChangeFireModePacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new ChangeFireModePacket(); }
-    public sealed class ToggleAimPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new ToggleAimPacket(); }
-    public sealed class ExamineWeaponPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new ExamineWeaponPacket(); }
-    public sealed class CheckAmmoPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new CheckAmmoPacket(); }
-    public sealed class CheckChamberPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new CheckChamberPacket(); }
-    public sealed class CheckFireModePacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new CheckFireModePacket(); }
-    public sealed class LightStatesPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new LightStatesPacket(); }
-    public sealed class ScopeStatesPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new ScopeStatesPacket(); }
-    public sealed class ToggleLauncherPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new ToggleLauncherPacket(); }
-    public sealed class ToggleInventoryPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new ToggleInventoryPacket(); }
-    public sealed class FirearmLootPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new FirearmLootPacket(); }
-    public sealed class ReloadMagPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new ReloadMagPacket(); }
-    public sealed class QuickReloadMagPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new QuickReloadMagPacket(); }
-    public sealed class ReloadWithAmmoPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new ReloadWithAmmoPacket(); }
-    public sealed class CylinderMagPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new CylinderMagPacket(); }
-    public sealed class ReloadLauncherPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new ReloadLauncherPacket(); }
-    public sealed class ReloadBarrelsPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new ReloadBarrelsPacket(); }
-    public sealed class GrenadePacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new GrenadePacket(); }
-    public sealed class CancelGrenadePacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new CancelGrenadePacket(); }
-    public sealed class CompassChangePacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new CompassChangePacket(); }
-    public sealed class KnifePacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new KnifePacket(); }
-    public sealed class FlareShotPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new FlareShotPacket(); }
-    public sealed class RocketShotPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new RocketShotPacket(); }
-    public sealed class ReloadBoltActionPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new ReloadBoltActionPacket(); }
-    public sealed class RollCylinderPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new RollCylinderPacket(); }
-    public sealed class UnderbarrelSightingRangeUpPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new UnderbarrelSightingRangeUpPacket(); }
-    public sealed class UnderbarrelSightingRangeDownPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new UnderbarrelSightingRangeDownPacket(); }
-    public sealed class ToggleBipodPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new ToggleBipodPacket(); }
-    public sealed class LeftStanceChangePacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new LeftStanceChangePacket(); }
+    public sealed class ShotInfoPacket : PoolSubPacket<ShotInfoPacket> { }
+    public sealed class ChangeFireModePacket : PoolSubPacket<ChangeFireModePacket> { }
+    public sealed class ToggleAimPacket : PoolSubPacket<ToggleAimPacket> { }
+    public sealed class ExamineWeaponPacket : PoolSubPacket<ExamineWeaponPacket> { }
+    public sealed class CheckAmmoPacket : PoolSubPacket<CheckAmmoPacket> { }
+    public sealed class CheckChamberPacket : PoolSubPacket<CheckChamberPacket> { }
+    public sealed class CheckFireModePacket : PoolSubPacket<CheckFireModePacket> { }
+    public sealed class LightStatesPacket : PoolSubPacket<LightStatesPacket> { }
+    public sealed class ScopeStatesPacket : PoolSubPacket<ScopeStatesPacket> { }
+    public sealed class ToggleLauncherPacket : PoolSubPacket<ToggleLauncherPacket> { }
+    public sealed class ToggleInventoryPacket : PoolSubPacket<ToggleInventoryPacket> { }
+    public sealed class FirearmLootPacket : PoolSubPacket<FirearmLootPacket> { }
+    public sealed class ReloadMagPacket : PoolSubPacket<ReloadMagPacket> { }
+    public sealed class QuickReloadMagPacket : PoolSubPacket<QuickReloadMagPacket> { }
+    public sealed class ReloadWithAmmoPacket : PoolSubPacket<ReloadWithAmmoPacket> { }
+    public sealed class CylinderMagPacket : PoolSubPacket<CylinderMagPacket> { }
+    public sealed class ReloadLauncherPacket : PoolSubPacket<ReloadLauncherPacket> { }
+    public sealed class ReloadBarrelsPacket : PoolSubPacket<ReloadBarrelsPacket> { }
+    public sealed class GrenadePacket : PoolSubPacket<GrenadePacket> { }
+    public sealed class CancelGrenadePacket : PoolSubPacket<CancelGrenadePacket> { }
+    public sealed class CompassChangePacket : PoolSubPacket<CompassChangePacket> { }
+    public sealed class KnifePacket : PoolSubPacket<KnifePacket> { }
+    public sealed class FlareShotPacket : PoolSubPacket<FlareShotPacket> { }
+    public sealed class RocketShotPacket : PoolSubPacket<RocketShotPacket> { }
+    public sealed class ReloadBoltActionPacket : PoolSubPacket<ReloadBoltActionPacket> { }
+    public sealed class RollCylinderPacket : PoolSubPacket<RollCylinderPacket> { }
+    public sealed class UnderbarrelSightingRangeUpPacket : PoolSubPacket<UnderbarrelSightingRangeUpPacket> { }
+    public sealed class UnderbarrelSightingRangeDownPacket : PoolSubPacket<UnderbarrelSightingRangeDownPacket> { }
+    public sealed class ToggleBipodPacket : PoolSubPacket<ToggleBipodPacket> { }
+    public sealed class LeftStanceChangePacket : PoolSubPacket<LeftStanceChangePacket> { }
 }

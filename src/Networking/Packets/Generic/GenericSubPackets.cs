@@ -28,22 +28,22 @@ namespace Dravanix.Core.Networking.Packets.Generic
 
 namespace Dravanix.Core.Networking.Packets.Generic.SubPackets
 {
-    public sealed class ClientExtract : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new ClientExtract(); }
-    public sealed class ClientConnected : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new ClientConnected(); }
-    public sealed class ClientDisconnected : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new ClientDisconnected(); }
-    public sealed class ExfilCountdown : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new ExfilCountdown(); }
-    public sealed class UpdateBackendData : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new UpdateBackendData(); }
-    public sealed class SecretExfilFound : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new SecretExfilFound(); }
-    public sealed class BorderZoneEvent : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new BorderZoneEvent(); }
-    public sealed class MineEvent : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new MineEvent(); }
-    public sealed class DisarmTripwire : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new DisarmTripwire(); }
-    public sealed class MuffledState : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new MuffledState(); }
-    public sealed class BtrSpawn : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new BtrSpawn(); }
-    public sealed class CharacterSyncPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new CharacterSyncPacket(); }
-    public sealed class InventoryPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new InventoryPacket(); }
-    public sealed class OperationCallbackPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new OperationCallbackPacket(); }
-    public sealed class PingPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new PingPacket(); }
-    public sealed class SendCharacterPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new SendCharacterPacket(); }
-    public sealed class SyncableItemPacket : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new SyncableItemPacket(); }
-    public sealed class SpawnAI : IPoolSubPacket { public static IPoolSubPacket CreateInstance() => new SpawnAI(); }
+    public sealed class ClientExtract : PoolSubPacket<ClientExtract> { }
+    public sealed class ClientConnected : PoolSubPacket<ClientConnected> { }
+    public sealed class ClientDisconnected : PoolSubPacket<ClientDisconnected> { }
+    public sealed class ExfilCountdown : PoolSubPacket<ExfilCountdown> { }
+    public sealed class UpdateBackendData : PoolSubPacket<UpdateBackendData> { }
+    public sealed class SecretExfilFound : PoolSubPacket<SecretExfilFound> { }
+    public sealed class BorderZoneEvent : PoolSubPacket<BorderZoneEvent> { }
+    public sealed class MineEvent : PoolSubPacket<MineEvent> { }
+    public sealed class DisarmTripwire : PoolSubPacket<DisarmTripwire> { }
+    public sealed class MuffledState : PoolSubPacket<MuffledState> { }
+    public sealed class BtrSpawn : PoolSubPacket<BtrSpawn> { }
+    public sealed class CharacterSyncPacket : PoolSubPacket<CharacterSyncPacket> { }
+    public sealed class InventoryPacket : PoolSubPacket<InventoryPacket> { }
+    public sealed class OperationCallbackPacket : PoolSubPacket<OperationCallbackPacket> { }
+    public sealed class PingPacket : PoolSubPacket<PingPacket> { }
+    public sealed class SendCharacterPacket : PoolSubPacket<SendCharacterPacket> { }
+    public sealed class SyncableItemPacket : PoolSubPacket<SyncableItemPacket> { }
+    public sealed class SpawnAI : PoolSubPacket<SpawnAI> { }
 }
