@@ -18,8 +18,6 @@ namespace BepInEx.Logging
 
         public void LogError(object data) => Log("Error", data);
 
-        public void LogDebug(object data) => Log("Debug", data);
-
         private void Log(string level, object data) => Console.WriteLine($"[{level}:{SourceName}] {data}");
     }
 }

@@ -35,15 +35,13 @@ namespace EFT
 
     public enum EPlayersSpawnPlace
     {
-        SamePlace,
-        DifferentPlaces
+        SamePlace
     }
 
     [System.Flags]
     public enum ELocationTransition
     {
         None = 0,
-        Common = 1,
         Event = 2
     }
 

@@ -108,10 +108,7 @@ namespace EFT.Communications
 {
     public enum ENotificationDurationType
     {
-        Default,
-        Short,
-        Long,
-        Infinite
+        Default
     }
 }
 
@@ -157,14 +154,11 @@ namespace EFT
         public InfoClass Info = new();
         public ProfileHealthClass Health = new();
 
-        public PlayerVisualRepresentation GetVisualEquipmentState(bool clone)
-            => new() { Id = Id, Info = Info };
+        public PlayerVisualRepresentation GetVisualEquipmentState(bool clone) => new();
     }
 
     public class PlayerVisualRepresentation
     {
-        public string Id;
-        public InfoClass Info;
     }
 
     public abstract class ClientApplication<T>

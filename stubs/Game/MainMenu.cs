@@ -23,10 +23,6 @@ namespace EFT.UI
 
         public int HeaderSize { get; set; }
 
-        public string EnabledTooltip { get; private set; }
-
-        public string DisabledTooltip { get; private set; }
-
         public void SetHeaderText(string text, int size)
         {
             HeaderSize = size;
@@ -37,23 +33,22 @@ namespace EFT.UI
             }
         }
 
-        public void SetEnabledTooltip(string text, bool localize) => EnabledTooltip = text;
+        public void SetEnabledTooltip(string text, bool localize)
+        {
+        }
 
-        public void SetDisabledTooltip(string text, bool localize) => DisabledTooltip = text;
+        public void SetDisabledTooltip(string text, bool localize)
+        {
+        }
     }
 
     public class MenuScreen : MonoBehaviour
     {
         public DefaultUIButton _mainButton;
         public DefaultUIButton _inRaidButton;
-        public bool bool_0;
 
         /// <summary>Shows the menu, full or minimized.</summary>
-        public void method_9(bool minimized)
-        {
-            bool_0 = minimized;
-            gameObject.SetActive(true);
-        }
+        public void method_9(bool minimized) => gameObject.SetActive(true);
     }
 
     public class CommonUI : MonoBehaviour
@@ -86,12 +81,9 @@ namespace EFT.UI
 
     public class GroupPanel : BaseGroupPanel
     {
-        public SocialNetworkClass socialNetworkClass_0;
-
         public void Show(MatchmakerPlayerControllerClass matchmaker, SocialNetworkClass socialNetwork)
         {
             matchmakerPlayerControllerClass_0 = matchmaker;
-            socialNetworkClass_0 = socialNetwork;
             gameObject.SetActive(true);
             UpdateRaidReadyButton();
         }
@@ -152,7 +144,6 @@ namespace EFT.UI.Matchmaker
     {
         public GClass1628<GroupPlayerViewModelClass> gclass1628_0;
         public Profile profile_0;
-        public bool EquipmentViewClicksAvailable;
 
         public void Show(GClass1628<GroupPlayerViewModelClass> players, Profile profile, bool inRaid)
         {
@@ -161,7 +152,9 @@ namespace EFT.UI.Matchmaker
             gameObject.SetActive(true);
         }
 
-        public void SetEquipmentViewClicksAvailable(bool available) => EquipmentViewClicksAvailable = available;
+        public void SetEquipmentViewClicksAvailable(bool available)
+        {
+        }
 
         public void Close() => gameObject.SetActive(false);
     }
@@ -173,9 +166,10 @@ namespace EFT.UI.InventoryScreen
     public class GClass3871
     {
         public bool InRaid;
-        public bool Shown;
 
-        public void ShowAction() => Shown = true;
+        public void ShowAction()
+        {
+        }
     }
 }
 

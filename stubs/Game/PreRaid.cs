@@ -8,15 +8,14 @@ namespace EFT.UI
 {
     public enum EUISoundType
     {
-        ButtonClick,
         ButtonOver
     }
 
     public class GUISounds : MonoBehaviour
     {
-        public EUISoundType? LastPlayed;
-
-        public void PlayUISound(EUISoundType soundType) => LastPlayed = soundType;
+        public void PlayUISound(EUISoundType soundType)
+        {
+        }
     }
 
     /// <summary>Renders a character model (its PlayerBody) into a texture.</summary>
@@ -78,9 +77,10 @@ namespace EFT.UI.Matchmaker
         public DefaultUIButton _readyButton;
         public LocationTimePanel _locationTimePanel;
         public LocationInfoPanel _locationInfo;
-        public MainMenuControllerClass mainMenuControllerClass_0;
 
-        public void Awake() => _nextButton?.OnClick.AddListener(() => mainMenuControllerClass_0?.method_77());
+        public void Awake()
+        {
+        }
     }
 
     public class LocationTimePanel : MonoBehaviour

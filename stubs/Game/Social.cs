@@ -1,7 +1,6 @@
 // Stand-in for the game's Assembly-CSharp: friends and chat (social network, invite-to-group popup) and the
 // backend session that answers group invites. Holds state only; the plug-in patches or reads it.
 using System;
-using System.Collections.Generic;
 using System.Threading.Tasks;
 using ChatShared;
 using Comfort.Common;
@@ -62,16 +61,11 @@ public class GClass1055
 
 public class SocialNetworkClass
 {
-    public IChatInteractions ichatInteractions_0;
-
     public GClass1628<UpdatableChatMember> FriendsList { get; } = new();
-
-    public List<UpdatableChatMember> FriendRequests { get; } = [];
 
     /// <summary>Connects to the chat server and loads the friends list.</summary>
     public void method_1(IChatInteractions chatInteractions)
     {
-        ichatInteractions_0 = chatInteractions;
         chatInteractions.GetFriendsList(method_13);
     }
 
@@ -85,12 +79,7 @@ public class SocialNetworkClass
         }
     }
 
-    public Task AcceptAllFriendRequests()
-    {
-        FriendsList.AddRange(FriendRequests);
-        FriendRequests.Clear();
-        return Task.CompletedTask;
-    }
+    public Task AcceptAllFriendRequests() => Task.CompletedTask;
 }
 
 /// <summary>The backend session (profile endpoint).</summary>

@@ -6,7 +6,7 @@ namespace SPT.Common.Http
 {
     public static class RequestHandler
     {
-        private static readonly HttpClient Client = new(new SocketsHttpHandler { UseCookies = false });
+        private static readonly HttpClient Client = new();
 
         public static string SessionId { get; set; }
 
@@ -21,7 +21,6 @@ namespace SPT.Common.Http
         {
             using HttpRequestMessage request = new(method, Host.TrimEnd('/') + path);
             request.Headers.Add("SessionId", SessionId);
-            request.Headers.Add("Cookie", "PHPSESSID=" + SessionId);
             if (json != null)
             {
                 request.Content = new StringContent(json, Encoding.UTF8, "application/json");

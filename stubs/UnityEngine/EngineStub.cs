@@ -38,9 +38,8 @@ namespace UnityEngine
         public static void PostToMainThread(Action action) => _mainThreadQueue.Enqueue(action);
 
         /// <summary>
-        /// One engine frame: advances Time.frameCount, drains the main-thread queue, sends Start then Update and
-        /// LateUpdate to active enabled MonoBehaviours, destroys objects passed to Destroy, raises
-        /// Canvas.willRenderCanvases.
+        /// One engine frame: advances Time.frameCount, drains the main-thread queue, sends Start then Update to
+        /// active enabled MonoBehaviours, destroys objects passed to Destroy, raises Canvas.willRenderCanvases.
         /// </summary>
         public static void RunFrame()
         {
@@ -71,12 +70,9 @@ namespace UnityEngine
                 b._started = true;
                 Send(b, "Start");
             }
-            foreach (string message in new[] { "Update", "LateUpdate" })
+            foreach (MonoBehaviour b in live.Where(b => b._started && b.isActiveAndEnabled))
             {
-                foreach (MonoBehaviour b in live.Where(b => b._started && b.isActiveAndEnabled))
-                {
-                    Send(b, message);
-                }
+                Send(b, "Update");
             }
             FlushDestroyed();
             Guard(Canvas.SendWillRenderCanvases);
@@ -88,21 +84,6 @@ namespace UnityEngine
         private sealed class MainThreadContext : SynchronizationContext
         {
             public override void Post(SendOrPostCallback callback, object state) => PostToMainThread(() => callback(state));
-        }
-
-        /// <summary>Destroys every live object and clears the queues (between tests).</summary>
-        public static void Reset()
-        {
-            while (_mainThreadQueue.TryDequeue(out _))
-            {
-            }
-            GameObject[] roots;
-            lock (_gameObjects)
-            {
-                roots = _gameObjects.Where(g => g.transform._parent == null).ToArray();
-            }
-            Array.ForEach(roots, DestroyNow);
-            FlushDestroyed();
         }
 
         private static void Guard(Action action)
@@ -377,7 +358,7 @@ namespace UnityEngine
                     {
                         field.SetValue(target, map.TryGetValue(o, out Object mapped) ? mapped : o);
                     }
-                    else if (value is Events.UnityEventBase)
+                    else if (value is Events.UnityEvent)
                     {
                         field.SetValue(target, Activator.CreateInstance(value.GetType(), true));
                     }

@@ -1,55 +1,24 @@
 // Stand-in for the Unity engine's UnityEngine.Events (UnityEvent, UnityAction) and UnityEngine.EventSystems
 // (pointer handlers, ExecuteEvents). Plain stand-in: events hold runtime listeners only.
-using System;
 using System.Collections.Generic;
 
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
 
-    public delegate void UnityAction<T0>(T0 arg0);
-
-    public abstract class UnityEventBase
+    public class UnityEvent
     {
-        private readonly List<Delegate> _listeners = new List<Delegate>();
+        private readonly List<UnityAction> _listeners = new List<UnityAction>();
 
-        protected void Add(Delegate call) => _listeners.Add(call);
-
-        protected void Remove(Delegate call) => _listeners.Remove(call);
-
-        protected Delegate[] Listeners => _listeners.ToArray();
+        public void AddListener(UnityAction call) => _listeners.Add(call);
 
         public void RemoveAllListeners() => _listeners.Clear();
-    }
-
-    [Serializable]
-    public class UnityEvent : UnityEventBase
-    {
-        public void AddListener(UnityAction call) => Add(call);
-
-        public void RemoveListener(UnityAction call) => Remove(call);
 
         public void Invoke()
         {
-            foreach (Delegate call in Listeners)
+            foreach (UnityAction call in _listeners.ToArray())
             {
-                ((UnityAction)call)();
-            }
-        }
-    }
-
-    [Serializable]
-    public class UnityEvent<T0> : UnityEventBase
-    {
-        public void AddListener(UnityAction<T0> call) => Add(call);
-
-        public void RemoveListener(UnityAction<T0> call) => Remove(call);
-
-        public void Invoke(T0 arg0)
-        {
-            foreach (Delegate call in Listeners)
-            {
-                ((UnityAction<T0>)call)(arg0);
+                call();
             }
         }
     }

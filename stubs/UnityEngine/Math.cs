@@ -3,7 +3,7 @@ using System;
 
 namespace UnityEngine
 {
-    public struct Vector2 : IEquatable<Vector2>
+    public struct Vector2
     {
         public float x;
         public float y;
@@ -34,16 +34,14 @@ namespace UnityEngine
 
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
 
-        public bool Equals(Vector2 other) => x == other.x && y == other.y;
-
-        public override bool Equals(object other) => other is Vector2 v && Equals(v);
+        public override bool Equals(object obj) => obj is Vector2 other && x == other.x && y == other.y;
 
         public override int GetHashCode() => HashCode.Combine(x, y);
 
         public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
-    public struct Vector3 : IEquatable<Vector3>
+    public struct Vector3
     {
         public float x;
         public float y;
@@ -86,16 +84,14 @@ namespace UnityEngine
 
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
 
-        public bool Equals(Vector3 other) => x == other.x && y == other.y && z == other.z;
-
-        public override bool Equals(object other) => other is Vector3 v && Equals(v);
+        public override bool Equals(object obj) => obj is Vector3 other && x == other.x && y == other.y && z == other.z;
 
         public override int GetHashCode() => HashCode.Combine(x, y, z);
 
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
-    public struct Quaternion : IEquatable<Quaternion>
+    public struct Quaternion
     {
         public float x;
         public float y;
@@ -148,16 +144,14 @@ namespace UnityEngine
 
         public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
 
-        public bool Equals(Quaternion other) => x == other.x && y == other.y && z == other.z && w == other.w;
-
-        public override bool Equals(object other) => other is Quaternion q && Equals(q);
+        public override bool Equals(object obj) => obj is Quaternion other && x == other.x && y == other.y && z == other.z && w == other.w;
 
         public override int GetHashCode() => HashCode.Combine(x, y, z, w);
 
         public override string ToString() => $"({x:F5}, {y:F5}, {z:F5}, {w:F5})";
     }
 
-    public struct Color : IEquatable<Color>
+    public struct Color
     {
         public float r;
         public float g;
@@ -178,15 +172,13 @@ namespace UnityEngine
 
         public static Color clear => new Color(0f, 0f, 0f, 0f);
 
-        public static bool operator ==(Color x, Color y) => x.Equals(y);
+        public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
 
-        public static bool operator !=(Color x, Color y) => !x.Equals(y);
+        public static bool operator !=(Color x, Color y) => !(x == y);
 
         public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
 
-        public bool Equals(Color other) => r == other.r && g == other.g && b == other.b && a == other.a;
-
-        public override bool Equals(object other) => other is Color c && Equals(c);
+        public override bool Equals(object obj) => obj is Color other && this == other;
 
         public override int GetHashCode() => HashCode.Combine(r, g, b, a);
 

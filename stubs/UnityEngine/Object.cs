@@ -10,14 +10,7 @@ namespace UnityEngine
     public enum HideFlags
     {
         None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61
+        DontSave = 52
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]
@@ -96,10 +89,6 @@ namespace UnityEngine
             return copy;
         }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)EngineStub.Clone(original, null, true);
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)EngineStub.Clone(original, parent, false);
-
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
             (T)EngineStub.Clone(original, parent, worldPositionStays);
     }
@@ -165,10 +154,6 @@ namespace UnityEngine
         [NonSerialized] internal List<Component> _components = new List<Component>();
         private bool _activeSelf = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name) : this(name, Type.EmptyTypes)
         {
         }
@@ -186,8 +171,6 @@ namespace UnityEngine
         }
 
         public Transform transform => _components.Count > 0 ? (Transform)_components[0] : null;
-
-        public GameObject gameObject => this;
 
         public int layer { get; set; }
 

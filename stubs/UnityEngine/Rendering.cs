@@ -5,9 +5,7 @@ namespace UnityEngine
     public enum CameraClearFlags
     {
         Skybox = 1,
-        SolidColor = 2,
-        Depth = 3,
-        Nothing = 4
+        SolidColor = 2
     }
 
     public enum LightType
@@ -24,9 +22,7 @@ namespace UnityEngine
 
     public enum FilterMode
     {
-        Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
+        Bilinear = 1
     }
 
     public enum TextureWrapMode
@@ -38,7 +34,6 @@ namespace UnityEngine
     public enum AnimatorCullingMode
     {
         AlwaysAnimate = 0,
-        CullUpdateTransforms = 1,
         CullCompletely = 2
     }
 
@@ -50,8 +45,6 @@ namespace UnityEngine
         public static event WillRenderCanvases willRenderCanvases;
 
         internal static void SendWillRenderCanvases() => willRenderCanvases?.Invoke();
-
-        public static void ForceUpdateCanvases() => SendWillRenderCanvases();
     }
 
     public sealed class CanvasGroup : Behaviour

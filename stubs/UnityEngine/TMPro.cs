@@ -8,26 +8,19 @@ namespace TMPro
     public enum FontStyles
     {
         Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        Underline = 4
+        Bold = 1
     }
 
     public enum TextAlignmentOptions
     {
         TopLeft = 257,
-        Top = 258,
         Left = 513,
-        Center = 514,
-        Right = 516
+        Center = 514
     }
 
     public enum TextOverflowModes
     {
-        Overflow = 0,
-        Ellipsis = 1,
-        Masking = 2,
-        Truncate = 3
+        Overflow = 0
     }
 
     public class TMP_FontAsset : ScriptableObject

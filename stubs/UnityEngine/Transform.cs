@@ -2,12 +2,11 @@
 // World position = parent.TransformPoint(localPosition); a RectTransform keeps anchoredPosition and derives
 // localPosition from the parent's rect, the anchors and the pivot, as Unity does.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         [NonSerialized] internal Transform _parent;
         [NonSerialized] internal List<Transform> _children = new List<Transform>();
@@ -72,8 +71,6 @@ namespace UnityEngine
 
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;
 
-        public void SetParent(Transform parent) => SetParent(parent, true);
-
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (ReferenceEquals(parent, _parent))
@@ -137,8 +134,6 @@ namespace UnityEngine
             }
             return false;
         }
-
-        public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
 
         internal RectTransform ReplaceWithRect()
         {

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's UnityEngine.UI (uGUI): Graphic, Image, RawImage, Text, Selectable, Button,
-// Toggle, LayoutElement, LayoutRebuilder. Plain stand-in, no rendering or layout.
+// Toggle, LayoutElement, LayoutRebuilder. Plain stand-in, no rendering or layout; Text and Toggle are only named
+// by aliases.
 using UnityEngine.Events;
 using UnityEngine.EventSystems;
 
@@ -35,19 +36,12 @@ namespace UnityEngine.UI
     {
         public enum Type
         {
-            Simple,
-            Sliced,
-            Tiled,
-            Filled
+            Simple
         }
 
         public enum FillMethod
         {
-            Horizontal,
-            Vertical,
-            Radial90,
-            Radial180,
-            Radial360
+            Radial360 = 4
         }
 
         public Sprite sprite { get; set; }
@@ -78,7 +72,6 @@ namespace UnityEngine.UI
 
     public class Text : MaskableGraphic
     {
-        public virtual string text { get; set; } = "";
     }
 
     [RequireComponent(typeof(RectTransform))]
@@ -87,9 +80,7 @@ namespace UnityEngine.UI
         public enum Transition
         {
             None,
-            ColorTint,
-            SpriteSwap,
-            Animation
+            ColorTint
         }
 
         public bool interactable { get; set; } = true;
@@ -127,26 +118,6 @@ namespace UnityEngine.UI
 
     public class Toggle : Selectable
     {
-        public class ToggleEvent : UnityEvent<bool>
-        {
-        }
-
-        private bool _isOn;
-
-        public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
-
-        public bool isOn
-        {
-            get => _isOn;
-            set
-            {
-                if (_isOn != value)
-                {
-                    _isOn = value;
-                    onValueChanged.Invoke(value);
-                }
-            }
-        }
     }
 
     [RequireComponent(typeof(RectTransform))]
