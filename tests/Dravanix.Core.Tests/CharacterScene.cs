@@ -1,12 +1,11 @@
 using System;
-using System.Collections.Generic;
-using BepInEx.Configuration;
 using Dravanix.Core.PreRaid.UI;
 using EFT.UI;
 using EFT.UI.Matchmaker;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using static Dravanix.Core.Tests.Parts;
 using Object = UnityEngine.Object;
 
 namespace Dravanix.Core.Tests
@@ -23,12 +22,11 @@ namespace Dravanix.Core.Tests
     }
 
     /// <summary>The side-selection screen built as the game's prefab is; its Awake (and the plug-in's postfix) runs on activation.</summary>
-    internal sealed class CharacterScene : IDisposable
+    internal sealed class CharacterScene : SettingChanges
     {
         public static readonly Vector3 BodyBase = new Vector3(0f, -1f, 2f);
         public static readonly TMP_FontAsset Font = new TMP_FontAsset { name = "GameFont" };
 
-        private readonly List<Action> _restoreSettings = new List<Action>();
         private readonly GameObject _menuScene;
 
         public readonly MatchMakerSideSelectionScreen Screen;
@@ -50,23 +48,23 @@ namespace Dravanix.Core.Tests
             Screen = (MatchMakerSideSelectionScreen)go.AddComponent(screenType ?? typeof(MatchMakerSideSelectionScreen));
             Transform t = go.transform;
 
-            Backdrop = Rect<Image>(t, "Background", Vector2.zero, new Vector2(1920f, 1080f));
-            Title = Rect<Image>(t, "Title", new Vector2(0f, 450f), new Vector2(600f, 80f));
-            DescriptionBackground = Rect<Image>(Rect<RectTransform>(t, "Description", new Vector2(0f, 300f), new Vector2(800f, 100f)), "Background", Vector2.zero, new Vector2(800f, 100f));
-            PmcBig = BigButton(t, "PMC", new Vector2(400f, 0f));
-            ScavBig = BigButton(t, "SCAV", new Vector2(-400f, 0f));
-            PmcHighlight = Rect<Image>(t, "PMCSelected", new Vector2(400f, -320f), new Vector2(200f, 60f)).rectTransform;
-            ScavHighlight = Rect<Image>(t, "ScavSelected", new Vector2(-400f, -320f), new Vector2(200f, 60f)).rectTransform;
-            Back = NavButton(t, "BackButton", "BACK", new Vector2(-800f, -480f));
-            Next = NavButton(t, "NextButton", "NEXT", new Vector2(800f, -480f));
+            Backdrop = Rect<Image>(t, "Background", 0f, 0f, 1920f, 1080f);
+            Title = Rect<Image>(t, "Title", 0f, 450f, 600f, 80f);
+            DescriptionBackground = Rect<Image>(Rect<RectTransform>(t, "Description", 0f, 300f, 800f, 100f), "Background", 0f, 0f, 800f, 100f);
+            PmcBig = BigButton(t, "PMC", 400f);
+            ScavBig = BigButton(t, "SCAV", -400f);
+            PmcHighlight = Rect<Image>(t, "PMCSelected", 400f, -320f, 200f, 60f).rectTransform;
+            ScavHighlight = Rect<Image>(t, "ScavSelected", -400f, -320f, 200f, 60f).rectTransform;
+            Back = NavButton(t, "BackButton", "BACK", -800f, -480f);
+            Next = NavButton(t, "NextButton", "NEXT", 800f, -480f);
             Back.OnClick.AddListener(() => BackClicks++);
             Next.OnClick.AddListener(() => NextClicks++);
-            BackGlow = Rect<Image>(t, "NavBackground", new Vector2(-700f, -470f), new Vector2(300f, 80f));
-            BackSpawner = Rect<RectTransform>(t, "BackSpawner", new Vector2(-800f, -400f), Vector2.zero).gameObject;
-            NextSpawner = Rect<RectTransform>(t, "NextSpawner", new Vector2(800f, -400f), Vector2.zero).gameObject;
+            BackGlow = Rect<Image>(t, "NavBackground", -700f, -470f, 300f, 80f);
+            BackSpawner = Rect<RectTransform>(t, "BackSpawner", -800f, -400f, 0f, 0f).gameObject;
+            NextSpawner = Rect<RectTransform>(t, "NextSpawner", 800f, -400f, 0f, 0f).gameObject;
             NextSpawner.SetActive(false);
-            Pmc = Model(t, "PMC", new Vector2(400f, 50f));
-            Scav = Model(t, "Scav", new Vector2(-400f, 50f));
+            Pmc = Model(t, "PMC", 400f);
+            Scav = Model(t, "Scav", -400f);
 
             Screen._pmcBigButton = PmcBig;
             Screen._savagesBigButton = ScavBig;
@@ -82,8 +80,6 @@ namespace Dravanix.Core.Tests
             go.SetActive(true);
         }
 
-        public static DravanixConfig Settings => DravanixPlugin.Instance.Settings;
-
         public GameObject Root => Screen.transform.Find("DravanixPreRaidCharacterSelection")?.gameObject;
 
         public RectTransform Content => (RectTransform)Root.transform.Find("Content");
@@ -92,77 +88,42 @@ namespace Dravanix.Core.Tests
 
         public Button Custom(string name) => Content.Find(name).GetComponent<Button>();
 
-        /// <summary>Changes a setting (raising SettingChanged) and puts the old value back on Dispose.</summary>
-        public void Set<T>(ConfigEntry<T> entry, T value)
-        {
-            T old = entry.Value;
-            _restoreSettings.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
-
-        public void Dispose()
+        public override void Dispose()
         {
             PreRaidLocationModelPreviewLease.Release();
             Object.DestroyImmediate(Screen.gameObject);
             Object.DestroyImmediate(_menuScene);
-            _restoreSettings.Reverse();
-            _restoreSettings.ForEach(r => r());
+            base.Dispose();
         }
 
-        private static T Rect<T>(Transform parent, string name, Vector2 position, Vector2 size) where T : Component
+        private static Button BigButton(Transform screen, string label, float x)
         {
-            GameObject go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent, false);
-            RectTransform rect = (RectTransform)go.transform;
-            rect.anchoredPosition = position;
-            rect.sizeDelta = size;
-            return rect as T ?? go.AddComponent<T>();
-        }
-
-        public static T Child<T>(Transform parent, string name) where T : Component
-        {
-            GameObject go = new GameObject(name);
-            go.transform.SetParent(parent, false);
-            return go.transform as T ?? go.AddComponent<T>();
-        }
-
-        private static Button BigButton(Transform screen, string label, Vector2 position)
-        {
-            Image image = Rect<Image>(screen, label + "BigButton", position, new Vector2(500f, 700f));
+            Image image = Rect<Image>(screen, label + "BigButton", x, 0f, 500f, 700f);
             Button button = image.gameObject.AddComponent<Button>();
             button.targetGraphic = image;
-            TextMeshProUGUI text = Rect<TextMeshProUGUI>(image.transform, "Label", new Vector2(0f, -300f), new Vector2(400f, 60f));
+            TextMeshProUGUI text = Rect<TextMeshProUGUI>(image.transform, "Label", 0f, -300f, 400f, 60f);
             text.text = label;
             text.font = Font;
             return button;
         }
 
-        private static DefaultUIButton NavButton(Transform screen, string name, string label, Vector2 position)
-        {
-            DefaultUIButton button = Rect<DefaultUIButton>(screen, name, position, new Vector2(200f, 50f));
-            Rect<Image>(button.transform, "View", Vector2.zero, new Vector2(200f, 50f)).sprite = new Sprite { name = name + "Sprite" };
-            Rect<TextMeshProUGUI>(button.transform, "Label", Vector2.zero, new Vector2(200f, 50f)).text = label;
-            return button;
-        }
-
-        private ModelSide Model(Transform screen, string side, Vector2 portraitPosition)
+        private ModelSide Model(Transform screen, string side, float x)
         {
             ModelSide m = new ModelSide();
-            GameObject view = new GameObject(side + "ModelView");
-            view.transform.SetParent(_menuScene.transform, false);
-            m.View = view.AddComponent<PlayerModelView>();
-            m.Body = Child<Transform>(view.transform, "PlayerBody");
+            m.View = Child<PlayerModelView>(_menuScene.transform, side + "ModelView");
+            Transform view = m.View.transform;
+            m.Body = Child<Transform>(view, "PlayerBody");
             m.Body.localPosition = BodyBase;
             m.View._playerBody = m.Body;
             m.Texture = new RenderTexture(512, 1024, 16, RenderTextureFormat.ARGB32) { name = side + "RT" };
-            m.Camera = Child<Camera>(view.transform, "Camera");
+            m.Camera = Child<Camera>(view, "Camera");
             m.Camera.targetTexture = m.Texture;
-            m.Light = Child<Light>(view.transform, "Main Light");
+            m.Light = Child<Light>(view, "Main Light");
             m.Light.transform.localPosition = new Vector3(1f, 1f, 1f);
             m.Light.type = LightType.Spot;
             m.Light.intensity = 2f;
             m.Light.enabled = false;
-            m.Portrait = Rect<RawImage>(screen, side + "PlayerMV", portraitPosition, new Vector2(256f, 512f));
+            m.Portrait = Rect<RawImage>(screen, side + "PlayerMV", x, 50f, 256f, 512f);
             m.Portrait.texture = m.Texture;
             return m;
         }

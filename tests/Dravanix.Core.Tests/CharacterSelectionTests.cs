@@ -7,7 +7,8 @@ using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 using static Dravanix.Core.Tests.CharacterScene;
-using Object = UnityEngine.Object;
+using static Dravanix.Core.Tests.Parts;
+using static Dravanix.Core.Tests.TestHost;
 
 namespace Dravanix.Core.Tests
 {
@@ -20,10 +21,6 @@ namespace Dravanix.Core.Tests
     /// <summary>The character selection overlay, attached by the plug-in's Awake postfix on the game's screen.</summary>
     public class CharacterSelectionTests
     {
-        private static void Click(Button button) => button.OnPointerClick(new PointerEventData(null));
-
-        private static void Near(Vector3 expected, Vector3 actual) => Assert.True(expected == actual, expected + " != " + actual);
-
         [Fact]
         public void AwakeBuildsTheOverlayAndHidesTheStockScreen()
         {

@@ -5,6 +5,7 @@ using EFT.UI.Matchmaker;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using static Dravanix.Core.Tests.Parts;
 using Object = UnityEngine.Object;
 
 namespace Dravanix.Core.Tests
@@ -35,93 +36,63 @@ namespace Dravanix.Core.Tests
         public LocationScene(bool mapLabels = true, string pathsName = "Paths Container")
         {
             ((RectTransform)_canvas.transform).sizeDelta = new Vector2(1920f, 1080f);
-            RectTransform screen = Rect("MatchMakerSelectionLocationScreen", _canvas.transform, 0, 0, 1920, 1080);
+            RectTransform screen = Rect<RectTransform>(_canvas.transform, "MatchMakerSelectionLocationScreen", 0, 0, 1920, 1080);
             screen.gameObject.SetActive(false);
             Screen = screen.gameObject.AddComponent<MatchMakerSelectionLocationScreen>();
             Heading = Label(screen, "SELECT LOCATION");
 
-            RectTransform map = Rect("Map", screen, -200, 0, 1000, 700);
-            MapArt = map.gameObject.AddComponent<Image>();
-            Paths = Rect(pathsName, map, 0, 0, 1000, 700);
+            MapArt = Rect<Image>(screen, "Map", -200, 0, 1000, 700);
+            Paths = Rect<RectTransform>(MapArt.transform, pathsName, 0, 0, 1000, 700);
             for (int i = 0; i < Labels.Length; i++)
             {
-                RectTransform point = Rect("Point", Paths, -400 + 70 * i, 80 * (i % 3), 60, 60);
-                Button button = Rect("Button", point, 0, 0, 60, 60).gameObject.AddComponent<Button>();
+                RectTransform point = Rect<RectTransform>(Paths, "Point", -400 + 70 * i, 80 * (i % 3), 60, 60);
+                Button button = Rect<Button>(point, "Button", 0, 0, 60, 60);
                 button.onClick.AddListener(() => Next.Interactable = true);
                 Label(button.transform, mapLabels ? Labels[i] : "");
                 Points[Labels[i]] = point;
             }
-            Route = Rect("Route", Paths, 0, 0, 900, 600);
-            Route.gameObject.AddComponent<Image>();
+            Route = Rect<Image>(Paths, "Route", 0, 0, 900, 600).rectTransform;
 
-            RectTransform conditions = Rect("Conditions Panel", screen, 600, 300, 400, 200);
-            LocationTimePanel timePanel = conditions.gameObject.AddComponent<LocationTimePanel>();
-            Banner = Rect("Background", conditions, 0, 0, 400, 60).gameObject.AddComponent<Image>();
-            Time = Rect("TimePhaseContainer", conditions, -100, 40, 150, 40);
+            LocationTimePanel timePanel = Rect<LocationTimePanel>(screen, "Conditions Panel", 600, 300, 400, 200);
+            Transform conditions = timePanel.transform;
+            Banner = Rect<Image>(conditions, "Background", 0, 0, 400, 60);
+            Time = Rect<RectTransform>(conditions, "TimePhaseContainer", -100, 40, 150, 40);
             Label(Time, "12:00");
-            Rect("Day", Time, 0, -20, 60, 20).gameObject.AddComponent<Button>();
-            Weather = Rect("Weather Caption", conditions, 60, 40, 120, 30);
+            Rect<Button>(Time, "Day", 0, -20, 60, 20);
+            Weather = Rect<RectTransform>(conditions, "Weather Caption", 60, 40, 120, 30);
             Label(Weather, "WEATHER");
-            WeatherIcon = Rect("Weather", conditions, 160, 40, 40, 40);
-            WeatherImage = WeatherIcon.gameObject.AddComponent<Image>();
+            WeatherImage = Rect<Image>(conditions, "Weather", 160, 40, 40, 40);
+            WeatherIcon = WeatherImage.rectTransform;
             timePanel._timePanel = Time;
             timePanel._weatherIcon = WeatherIcon.gameObject;
 
-            Info = Rect("Location Info", screen, 600, -100, 400, 300);
-            Info.gameObject.AddComponent<Image>();
+            Info = Rect<Image>(screen, "Location Info", 600, -100, 400, 300).rectTransform;
 
-            Navigation = Rect("Navigation", screen, 0, -480, 1600, 80);
-            NavButton(Navigation, "BACK", -700, out Back);
-            Next = NavButton(Navigation, "NEXT", 700, out NextRoot);
+            Navigation = Rect<RectTransform>(screen, "Navigation", 0, -480, 1600, 80);
+            Back = (RectTransform)NavButton(Navigation, "BACKButton", "BACK", -700, 0).transform;
+            Next = NavButton(Navigation, "NEXTButton", "NEXT", 700, 0);
+            NextRoot = (RectTransform)Next.transform;
             Next.OnClick.AddListener(() => NextClicks++);
-            MapButton = NavButton(screen, "MAP", -700, out _);
-            Ready = NavButton(screen, "READY", 200, out _);
+            MapButton = NavButton(screen, "MAPButton", "MAP", -700, 0);
+            Ready = NavButton(screen, "READYButton", "READY", 200, 0);
 
             Screen._nextButton = Next;
             Screen._mapButton = MapButton;
             Screen._readyButton = Ready;
             Screen._locationTimePanel = timePanel;
             Screen._locationInfo = Info.gameObject.AddComponent<LocationInfoPanel>();
+            foreach (RectTransform rect in screen.GetComponentsInChildren<RectTransform>(true))
+            {
+                Base[rect] = rect.anchoredPosition;
+            }
+
             screen.gameObject.SetActive(true);
         }
 
         /// <summary>The overlay object at a path under the screen, or null.</summary>
         public Transform Overlay(string path = null) => Screen.transform.Find("DravanixPreRaidLocationSelection" + (path == null ? "" : "/" + path));
 
-        /// <summary>A click as the event system delivers it: to every pointer-click handler on the object.</summary>
-        public static void Click(Component target)
-        {
-            foreach (UnityEngine.EventSystems.IPointerClickHandler handler in target.GetComponents<UnityEngine.EventSystems.IPointerClickHandler>())
-            {
-                handler.OnPointerClick(new UnityEngine.EventSystems.PointerEventData(null));
-            }
-        }
-
         public void Dispose() => Object.DestroyImmediate(_canvas);
-
-        private DefaultUIButton NavButton(Transform parent, string text, float x, out RectTransform root)
-        {
-            root = Rect(text + "Button", parent, x, 0, 200, 50);
-            Rect("View", root, 0, 0, 200, 50).gameObject.AddComponent<Image>().sprite = new Sprite { name = "button_view" };
-            Label(root, text);
-            return root.gameObject.AddComponent<DefaultUIButton>();
-        }
-
-        private RectTransform Rect(string name, Transform parent, float x, float y, float w, float h)
-        {
-            RectTransform rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
-            rect.SetParent(parent, false);
-            rect.anchoredPosition = Base[rect] = new Vector2(x, y);
-            rect.sizeDelta = new Vector2(w, h);
-            return rect;
-        }
-
-        private TMP_Text Label(Transform parent, string text)
-        {
-            TMP_Text label = Rect("Label", parent, 0, 0, 100, 30).gameObject.AddComponent<TextMeshProUGUI>();
-            label.text = text;
-            return label;
-        }
     }
 
     /// <summary>The character screen's model preview: a PlayerModelView with its body, a scene-root camera and its light.</summary>
@@ -138,18 +109,16 @@ namespace Dravanix.Core.Tests
 
         public ModelRig()
         {
-            new GameObject("Sibling").transform.SetParent(Holder.transform, false);
-            View = new GameObject("PlayerModelView").AddComponent<PlayerModelView>();
-            View.transform.SetParent(Holder.transform, false);
-            Body = View._playerBody = new GameObject("MenuPlayer").transform;
-            Body.SetParent(View.transform, false);
+            Child<Transform>(Holder.transform, "Sibling");
+            View = Child<PlayerModelView>(Holder.transform, "PlayerModelView");
+            Body = View._playerBody = Child<Transform>(View.transform, "MenuPlayer");
             Body.localPosition = new Vector3(0f, 0f, 2f);
             Animator = Body.gameObject.AddComponent<Animator>();
             Animator.cullingMode = AnimatorCullingMode.CullCompletely;
             Camera = new GameObject("ModelCamera").AddComponent<Camera>();
             Camera.transform.position = new Vector3(1f, 2f, 3f);
             Camera.targetTexture = Texture;
-            new GameObject("Light").AddComponent<Light>().transform.SetParent(Camera.transform, false);
+            Child<Light>(Camera.transform, "Light");
         }
 
         public bool Prepare(string side) => Dravanix.Core.PreRaid.UI.PreRaidLocationModelPreviewLease.TryPrepare(

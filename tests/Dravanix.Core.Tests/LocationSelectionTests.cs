@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BepInEx.Configuration;
 using Dravanix.Core.Modding;
 using Dravanix.Core.Modding.Events;
 using Dravanix.Core.PreRaid;
@@ -11,35 +9,26 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
+using static Dravanix.Core.Tests.TestHost;
 
 namespace Dravanix.Core.Tests
 {
-    public sealed class LocationSelectionTests : IDisposable
+    public sealed class LocationSelectionTests : SettingChanges
     {
-        private readonly List<Action> _undo = new();
-        private readonly DravanixConfig _settings = TestHost.Plugin.Settings;
         private LocationScene _scene;
         private ModelRig _rig;
 
-        public void Dispose()
+        public LocationSelectionTests() => _ = TestHost.Plugin;
+
+        public override void Dispose()
         {
             PreRaidLocationModelPreviewLease.Release();
             _scene?.Dispose();
             _rig?.Dispose();
-            _undo.Reverse();
-            _undo.ForEach(undo => undo());
+            base.Dispose();
         }
 
         private LocationScene Open(bool mapLabels = true, string pathsName = "Paths Container") => _scene = new LocationScene(mapLabels, pathsName);
-
-        private void Set<T>(ConfigEntry<T> entry, T value)
-        {
-            T old = entry.Value;
-            _undo.Add(() => entry.Value = old);
-            entry.Value = value;
-        }
-
-        private static void Near(Vector3 expected, Vector3 actual) => Assert.True(expected == actual, $"expected {expected}, got {actual}");
 
         private void AtBase(RectTransform rect, float x = 0f, float y = 0f, float scale = 1f)
         {
@@ -83,10 +72,10 @@ namespace Dravanix.Core.Tests
         [Fact]
         public void MapPointsFollowTheirSettingsAndDecorationsHideOnceAllAreFound()
         {
-            Set(_settings.PreRaidLocationPointXOffset["WOODS"], 15f);
-            Set(_settings.PreRaidLocationPointYOffset["WOODS"], -5f);
-            Set(_settings.PreRaidLocationPointScale["WOODS"], 1.5f);
-            Set(_settings.PreRaidLocationPointVisible["CUSTOMS"], false);
+            Set(Settings.PreRaidLocationPointXOffset["WOODS"], 15f);
+            Set(Settings.PreRaidLocationPointYOffset["WOODS"], -5f);
+            Set(Settings.PreRaidLocationPointScale["WOODS"], 1.5f);
+            Set(Settings.PreRaidLocationPointVisible["CUSTOMS"], false);
             Open();
             TestHost.Frames(2);
 
@@ -109,7 +98,7 @@ namespace Dravanix.Core.Tests
             Assert.False(ReplacementNext.interactable);
             _scene.Back.anchoredPosition = Vector2.zero;
 
-            LocationScene.Click(_scene.Points["WOODS"].GetComponentInChildren<Button>());
+            Click(_scene.Points["WOODS"].GetComponentInChildren<Button>());
             Assert.False(ReplacementNext.interactable);
             TestHost.Frames(1);
 
@@ -120,13 +109,13 @@ namespace Dravanix.Core.Tests
         [Fact]
         public void ConditionsAndInfoMoveAndScaleFromSettingsAndTheBannerHides()
         {
-            Set(_settings.PreRaidLocationTimeXOffset, 10f);
-            Set(_settings.PreRaidLocationTimeScale, 1.2f);
-            Set(_settings.PreRaidLocationWeatherYOffset, -8f);
-            Set(_settings.PreRaidLocationWeatherIconXOffset, 7f);
-            Set(_settings.PreRaidLocationWeatherIconScale, 2f);
-            Set(_settings.PreRaidLocationInfoYOffset, 30f);
-            Set(_settings.PreRaidLocationInfoScale, 0.8f);
+            Set(Settings.PreRaidLocationTimeXOffset, 10f);
+            Set(Settings.PreRaidLocationTimeScale, 1.2f);
+            Set(Settings.PreRaidLocationWeatherYOffset, -8f);
+            Set(Settings.PreRaidLocationWeatherIconXOffset, 7f);
+            Set(Settings.PreRaidLocationWeatherIconScale, 2f);
+            Set(Settings.PreRaidLocationInfoYOffset, 30f);
+            Set(Settings.PreRaidLocationInfoScale, 0.8f);
             Open();
             TestHost.Frames(2);
 
@@ -141,7 +130,7 @@ namespace Dravanix.Core.Tests
         [Fact]
         public void BackIsLockedAtTheCharacterFooter()
         {
-            Set(_settings.PreRaidLocationBackButtonScale, 1.1f);
+            Set(Settings.PreRaidLocationBackButtonScale, 1.1f);
             Open();
             TestHost.Frames(1);
 
@@ -172,7 +161,7 @@ namespace Dravanix.Core.Tests
             _scene.Info.gameObject.SetActive(false);
             _scene.Time.gameObject.SetActive(false);
             _scene.NextRoot.gameObject.SetActive(false);
-            LocationScene.Click(_scene.Points["WOODS"].GetComponentInChildren<Button>());
+            Click(_scene.Points["WOODS"].GetComponentInChildren<Button>());
             TestHost.Frames(1);
             Assert.False(ReplacementNext.gameObject.activeSelf);
         }
@@ -213,13 +202,13 @@ namespace Dravanix.Core.Tests
             Open();
             TestHost.Frames(10);
 
-            Set(_settings.PreRaidCharacterUiScale, 0.9f);
-            Set(_settings.PreRaidLocationPointXOffset["WOODS"], 12f);
-            Set(_settings.PreRaidBackXOffset, 20f);
-            Set(_settings.PreRaidBackYOffset, 5f);
-            Set(_settings.PreRaidNextXOffset, -30f);
-            Set(_settings.PreRaidNextYOffset, 6f);
-            Set(_settings.PreRaidNextScale, 1.25f);
+            Set(Settings.PreRaidCharacterUiScale, 0.9f);
+            Set(Settings.PreRaidLocationPointXOffset["WOODS"], 12f);
+            Set(Settings.PreRaidBackXOffset, 20f);
+            Set(Settings.PreRaidBackYOffset, 5f);
+            Set(Settings.PreRaidNextXOffset, -30f);
+            Set(Settings.PreRaidNextYOffset, 6f);
+            Set(Settings.PreRaidNextScale, 1.25f);
 
             Near(new Vector3(0.9f, 0.9f, 1f), _scene.Overlay("Content").localScale);
             AtBase(_scene.Points["WOODS"], 12f);
@@ -255,12 +244,12 @@ namespace Dravanix.Core.Tests
         [Fact]
         public void TurningTheFeatureOffRestoresTheStockScreen()
         {
-            Set(_settings.PreRaidLocationPointXOffset["WOODS"], 20f);
-            Set(_settings.PreRaidLocationTimeXOffset, 10f);
+            Set(Settings.PreRaidLocationPointXOffset["WOODS"], 20f);
+            Set(Settings.PreRaidLocationTimeXOffset, 10f);
             Open();
             TestHost.Frames(2);
 
-            Set(_settings.PreRaidCharacterUiEnabled, false);
+            Set(Settings.PreRaidCharacterUiEnabled, false);
             TestHost.Frames(1);
 
             Assert.Null(_scene.Overlay());
@@ -294,7 +283,7 @@ namespace Dravanix.Core.Tests
         [Fact]
         public void MapGroupFallsBackToTheDeepestSharedAncestorAndPointRootsAreItsDirectChildren()
         {
-            Set(_settings.PreRaidLocationPointXOffset["WOODS"], 9f);
+            Set(Settings.PreRaidLocationPointXOffset["WOODS"], 9f);
             Open(pathsName: "Pins");
             TestHost.Frames(1);
 

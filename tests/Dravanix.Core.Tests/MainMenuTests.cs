@@ -1,25 +1,17 @@
 using System;
-using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using ChatShared;
 using Comfort.Common;
 using Dravanix.Core.Main.Utils;
-using Dravanix.Core.Networking.LiteNetLib.Utils;
 using Dravanix.Core.Networking.Party;
 using Dravanix.Core.UI.Custom;
 using Dravanix.Core.UI.Patches.MatchmakerAcceptScreen;
 using EFT;
 using EFT.UI;
 using EFT.UI.InventoryScreen;
-using EFT.UI.Matchmaker;
-using LiteNetLib.Utils;
 using Newtonsoft.Json.Linq;
 using UI.Matchmaker.Group;
-using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 using static Dravanix.Core.Tests.PartyStandIn;
 
@@ -36,21 +28,21 @@ namespace Dravanix.Core.Tests
         public void MenuShownReportsPresencePublishesLooksResyncsAndShowsTheDeferredInvite()
         {
             using PartyStandIn s = new(B);
-            Singleton<ClientApplication<ISession>>.Release(Singleton<ClientApplication<ISession>>.Instance);
             string partyId = (string)s.Other.Post("party/invite", new { targetSessionId = B })["party"]["partyId"];
             Wait(() => Raised("InviteReceived:" + partyId));
 
             using MenuScene menu = new(B);
-            menu.Screen.method_9(true);
-            Assert.False(menu.Window.gameObject.activeSelf);
-            menu.Screen.method_9(false);
-            Assert.True(menu.Window.gameObject.activeSelf);
-            Assert.Equal(partyId, menu.Window.gclass1413_0.Id);
+            DravanixBackendUtils.Profile = null;
+            menu.Menu.method_9(true);
+            Assert.False(menu.Prompt.gameObject.activeSelf);
+            menu.Menu.method_9(false);
+            Assert.True(menu.Prompt.gameObject.activeSelf);
+            Assert.Equal(partyId, menu.Prompt.gclass1413_0.Id);
             Assert.Same(menu.Profile, DravanixBackendUtils.Profile);
             Assert.Equal("IN_MENU", PresenceOf(s.Other.Next("presence"), AccountB));
             Wait(() => s.Manager.LastStatusMessage == "Party state synchronized.");
 
-            menu.Window.AcceptButton.OnClick.Invoke();
+            menu.Prompt.AcceptButton.OnClick.Invoke();
             Wait(() => s.Manager.CurrentParty != null && !string.IsNullOrEmpty(Looks(s, B)));
             Profile published = Decode(Looks(s, B));
             Assert.Equal(("profile-b", "Birch", 20), (published.Id, published.Info.Nickname, published.Info.Level));
@@ -61,9 +53,8 @@ namespace Dravanix.Core.Tests
         {
             using PartyStandIn s = new(B);
             using MenuScene menu = new(B);
-            MatchmakerPlayerControllerClass c = menu.Controller;
+            MatchmakerPlayerControllerClass c = menu.Matchmaker;
             c.gclass1628_0.Add(new GroupPlayerViewModelClass(new GroupPlayerDataClass { AccountId = AccountB }));
-            DravanixBackendUtils.Profile = menu.Profile; // as the menu's show sets it; a show here would resync mid-test
             string partyId = PartyManagerTests.FormParty(s, pluginLeads: false);
             s.Other.Post("party/transfer", new { targetSessionId = B });
             s.Other.Post("party/presentation", new { visualRepresentation = Encode(new Profile { Id = "profile-a", AccountId = AccountA, Info = { Nickname = "Alder", Level = 33 } }) });
@@ -124,11 +115,11 @@ namespace Dravanix.Core.Tests
         {
             using PartyStandIn s = new(A);
             using MenuScene menu = new(A);
-            menu.Screen.method_9(true);
+            menu.Menu.method_9(true);
             RefreshEligibility();
             int callbacks = 0;
 
-            menu.Controller.SendInvite(" ", false, () => callbacks++);
+            menu.Matchmaker.SendInvite(" ", false, () => callbacks++);
             menu.Session.SendGroupInvite(AccountB, false, () => callbacks++);
             string partyId = (string)s.Other.Next("partyInviteReceived")["invite"]["partyId"];
             Wait(() => callbacks == 1);
@@ -136,7 +127,7 @@ namespace Dravanix.Core.Tests
 
             // The context menu's native Invite reaches SendInvite: one invite, the fallback stays quiet.
             GroupPlayerDataClass birch = new() { AccountId = AccountB, Id = "profile-b" };
-            new ContextInteractionsClass(birch, menu.Controller).ExecuteInteractionInternal(ERaidPlayerButton.Matchmaking_Invite);
+            new ContextInteractionsClass(birch, menu.Matchmaker).ExecuteInteractionInternal(ERaidPlayerButton.Matchmaking_Invite);
             s.Other.Next("partyInviteReceived");
             s.Other.Post("party/decline", new { partyId });
             Pump(500);
@@ -147,8 +138,8 @@ namespace Dravanix.Core.Tests
             Wait(() => s.Other.State()["pendingInvites"].Any(i => (string)i["partyId"] == partyId));
 
             // Once the menu is hidden the game's own invite runs (its callback at once).
-            menu.Screen.gameObject.SetActive(false);
-            menu.Controller.SendInvite(AccountB, false, () => callbacks++);
+            menu.Menu.gameObject.SetActive(false);
+            menu.Matchmaker.SendInvite(AccountB, false, () => callbacks++);
             Assert.Equal(2, callbacks);
             Assert.Empty(NotificationManagerClass.Warnings);
         }
@@ -158,7 +149,7 @@ namespace Dravanix.Core.Tests
         {
             using PartyStandIn s = new(B);
             using MenuScene menu = new(B);
-            GroupInviteWindow window = menu.Window;
+            GroupInviteWindow window = menu.Prompt;
             string partyId = null;
             void Invited()
             {
@@ -202,11 +193,11 @@ namespace Dravanix.Core.Tests
         {
             using PartyStandIn s = new(A);
             using MenuScene menu = new(A);
-            menu.Screen.method_9(true);
+            menu.Menu.method_9(true);
             RefreshEligibility();
             ERaidPlayerButton[] buttons = Enum.GetValues<ERaidPlayerButton>();
             ContextInteractionsClass[] targets = new[] { (AccountA, "profile-a"), (AccountB, "profile-b"), ("unknown-aid", "unknown-id") }
-                .Select(t => new ContextInteractionsClass(new GroupPlayerDataClass { AccountId = t.Item1, Id = t.Item2 }, menu.Controller)).ToArray();
+                .Select(t => new ContextInteractionsClass(new GroupPlayerDataClass { AccountId = t.Item1, Id = t.Item2 }, menu.Matchmaker)).ToArray();
 
             // Per target (self, Birch, unmapped): Invite, OpenProfile, RemoveFromGroup, TransferLeadership, CeaseMyself.
             string Table() => string.Join(" ", targets.Select(t => string.Concat(buttons.Select(b =>
@@ -228,11 +219,11 @@ namespace Dravanix.Core.Tests
         {
             using PartyStandIn s = new(A);
             using MenuScene menu = new(A);
-            menu.Screen.method_9(true);
+            menu.Menu.method_9(true);
             FakeChat chat = new() { Friends = [Friend(AccountB, "profile-b", "Birch")] };
             menu.Social.method_1(chat);
             chat.Friends = [Friend(AccountB, "profile-b", "Birch"), Friend("1003", "profile-c", "Carol"), Friend(AccountB, "profile-b", "Birch"), Friend("0", "profile-g", "Ghost")];
-            FriendListInvitePlayerPanel popup = menu.Add<FriendListInvitePlayerPanel>();
+            FriendListInvitePlayerPanel popup = Parts.Child<FriendListInvitePlayerPanel>(menu.Root.transform, "FriendListInvitePlayerPanel");
 
             popup.Show(menu.Social.FriendsList);
             Wait(() => popup.gclass1628_0 != null);
@@ -253,15 +244,15 @@ namespace Dravanix.Core.Tests
         {
             using PartyStandIn s = new(A);
             using MenuScene menu = new(A);
-            menu.Screen.method_9(true);
-            menu.Screen.method_9(false);
-            Assert.Same(MainMenuUIScript.Instance, Assert.Single(menu.Screen.GetComponents<MainMenuUIScript>()));
-            Assert.Single(menu.Screen.GetComponents<PartyFoundationUIScript>());
+            menu.Menu.method_9(true);
+            menu.Menu.method_9(false);
+            Assert.Same(MainMenuUIScript.Instance, Assert.Single(menu.Menu.GetComponents<MainMenuUIScript>()));
+            Assert.Single(menu.Menu.GetComponents<PartyFoundationUIScript>());
             Assert.Equal("IN_MENU", PresenceOf(s.Other.Next("presence"), AccountA));
 
             new GClass3871 { InRaid = true }.ShowAction();
             Pump(200);
-            menu.Screen.method_9(false);
+            menu.Menu.method_9(false);
             Assert.Equal("IN_MENU", PresenceOf(s.Other.Next("presence"), AccountA));
             new GClass3871().ShowAction();
             Assert.Equal("IN_STASH", PresenceOf(s.Other.Next("presence"), AccountA));
@@ -273,7 +264,7 @@ namespace Dravanix.Core.Tests
         {
             using PartyStandIn s = new(A);
             using MenuScene menu = new(A);
-            menu.Screen.method_9(true);
+            menu.Menu.method_9(true);
             RefreshEligibility();
             PartyManagerTests.FormParty(s, pluginLeads: true);
             int callbacks = 0;
@@ -281,23 +272,13 @@ namespace Dravanix.Core.Tests
             // Not a friend (warned), then already a member (silent); neither reaches the game or the server.
             foreach (string accountId in new[] { "1003", AccountB })
             {
-                menu.Controller.SendInvite(accountId, false, () => callbacks++);
+                menu.Matchmaker.SendInvite(accountId, false, () => callbacks++);
                 menu.Session.SendGroupInvite(accountId, false, () => callbacks++);
             }
 
             Pump(300);
             Assert.Equal(0, callbacks);
             Assert.Equal(new[] { IneligibleMessage, IneligibleMessage }, NotificationManagerClass.Warnings);
-        }
-
-        private static void Pump(int milliseconds)
-        {
-            Stopwatch clock = Stopwatch.StartNew();
-            while (clock.ElapsedMilliseconds < milliseconds)
-            {
-                TestHost.Frames();
-                Thread.Sleep(10);
-            }
         }
 
         private static void RefreshEligibility()
@@ -312,15 +293,6 @@ namespace Dravanix.Core.Tests
         private static string Looks(PartyStandIn s, string session)
             => s.Other.State()["party"] is JObject party ? (string)party["members"].FirstOrDefault(m => (string)m["sessionId"] == session)?["visualRepresentation"] : null;
 
-        private static string Encode(Profile profile)
-        {
-            NetDataWriter writer = new();
-            writer.PutProfile(profile);
-            return Convert.ToBase64String(writer.CopyData());
-        }
-
-        private static Profile Decode(string payload) => new NetDataReader(Convert.FromBase64String(payload)).GetProfile();
-
         private static UpdatableChatMember Friend(string accountId, string id, string nickname)
             => new() { AccountId = accountId, Id = id, Info = new ChatMemberInfo { Nickname = nickname } };
 
@@ -330,67 +302,6 @@ namespace Dravanix.Core.Tests
             public UpdatableChatMember[] Friends = [];
 
             public void GetFriendsList(Action<Result<GClass1055>> callback) => callback(new Result<GClass1055> { Value = new GClass1055 { Friends = Friends } });
-        }
-
-        /// <summary>The game's side of the main menu: the application with its session and matchmaker, the menu UI, the group panel.</summary>
-        private sealed class MenuScene : IDisposable
-        {
-            private readonly List<GameObject> _objects = [];
-
-            public MenuScene(string session)
-            {
-                bool a = session == A;
-                Profile = new Profile { Id = a ? "profile-a" : "profile-b", AccountId = a ? AccountA : AccountB, Info = { Nickname = a ? "Alder" : "Birch", Level = a ? 10 : 20 } };
-                Session = new GClass2321 { Profile = Profile };
-                Application = new TarkovApplication { Session = Session, GClass3927_0 = Controller };
-                Singleton<ClientApplication<ISession>>.Create(Application);
-                UI = Add<MenuUI>();
-                UI.MatchmakerTimeHasCome = Add<MatchmakerTimeHasCome>();
-                UI.MatchmakerTimeHasCome._partyInfoPanel = InfoPanel = Add<PartyInfoPanel>();
-                UI.GroupInviteWindow = Window = Add<GroupInviteWindow>();
-                Window._acceptButton = Add<DefaultUIButton>();
-                Window._cancelButton = Add<DefaultUIButton>();
-                Window._closeButton = Add<Button>();
-                Window.gameObject.SetActive(false);
-                Singleton<MenuUI>.Create(UI);
-                Screen = Add<MenuScreen>();
-                Panel = Add<GroupPanel>();
-                Panel._inRaidButton = Add<Button>();
-            }
-
-            public Profile Profile { get; }
-
-            public GClass2321 Session { get; }
-
-            public TarkovApplication Application { get; }
-
-            public MatchmakerPlayerControllerClass Controller { get; } = new();
-
-            public SocialNetworkClass Social { get; } = new();
-
-            public MenuUI UI { get; }
-
-            public MenuScreen Screen { get; }
-
-            public GroupPanel Panel { get; }
-
-            public PartyInfoPanel InfoPanel { get; }
-
-            public GroupInviteWindow Window { get; }
-
-            public T Add<T>() where T : Component
-            {
-                GameObject go = new(typeof(T).Name);
-                _objects.Add(go);
-                return go.AddComponent<T>();
-            }
-
-            public void Dispose()
-            {
-                Singleton<MenuUI>.Release(UI);
-                Singleton<ClientApplication<ISession>>.Release(Application);
-                _objects.ForEach(go => UnityEngine.Object.DestroyImmediate(go));
-            }
         }
     }
 }

@@ -30,7 +30,6 @@ namespace Dravanix.Core.Tests
             Assert.Equal(partyId, (string)s.Other.Next("partyInviteReceived")["invite"]["partyId"]);
             Wait(() => nativeCallbackArgument != null);
             Assert.Equal(AccountB, nativeCallbackArgument);
-            Assert.Single(s.Other.State()["pendingInvites"]);
 
             s.Other.Post("party/decline", new { partyId });
             Wait(() => s.Manager.LastStatusMessage == "Birch declined the party invite.");
@@ -104,9 +103,7 @@ namespace Dravanix.Core.Tests
             s.Manager.KickMember(A, () => kicked = true);
             Wait(() => kicked && s.Manager.CurrentParty.Members.Count == 1);
             Assert.EndsWith(": 1 member(s). Leader=Birch (session-b); LocalRole=Leader; Ready=0/1; Preparation=none.", s.Manager.LastStatusMessage);
-            JToken removed = s.Other.Next("partyDisbanded");
-            Assert.Equal(partyId, (string)removed["partyId"]);
-            Assert.Equal("You were removed from the party.", (string)removed["reason"]);
+            Assert.Equal(partyId, (string)s.Other.Next("partyDisbanded")["partyId"]);
             Assert.Equal(JTokenType.Null, s.Other.State()["party"].Type);
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -11,8 +12,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using Dravanix.Core.Modding;
 using Dravanix.Core.Modding.Events;
+using Dravanix.Core.Networking.LiteNetLib.Utils;
 using Dravanix.Core.Networking.Party;
 using Dravanix.Core.Networking.Websocket.Notifications;
+using LiteNetLib.Utils;
+using Profile = EFT.Profile;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SPT.Common.Http;
@@ -96,6 +100,13 @@ namespace Dravanix.Core.Tests
             }
         }
 
+        /// <summary>Steps engine frames for that long.</summary>
+        public static void Pump(int milliseconds)
+        {
+            Stopwatch clock = Stopwatch.StartNew();
+            Wait(() => clock.ElapsedMilliseconds >= milliseconds);
+        }
+
         /// <summary>Steps engine frames until the condition holds (10 s at most).</summary>
         public static void Wait(Func<bool> condition)
         {
@@ -113,6 +124,16 @@ namespace Dravanix.Core.Tests
 
             TestHost.Frames();
         }
+
+        /// <summary>A member's looks as published: the profile's NetData bytes in base64.</summary>
+        public static string Encode(Profile profile)
+        {
+            NetDataWriter writer = new();
+            writer.PutProfile(profile);
+            return Convert.ToBase64String(writer.CopyData());
+        }
+
+        public static Profile Decode(string payload) => new NetDataReader(Convert.FromBase64String(payload)).GetProfile();
 
         public void Dispose()
         {
