@@ -226,7 +226,8 @@ namespace StandInServer
             string session = context.Request.Headers["SessionId"];
             lock (_sync)
             {
-                object result = string.IsNullOrEmpty(session) ? Fail("No session id.") : Profile(session) == null ? null : handler(session, body ?? new Body());
+                // Profile() registers a session on its first call, so that others can invite it.
+                object result = string.IsNullOrEmpty(session) ? Fail("No session id.") : handler(Profile(session).SessionId, body ?? new Body());
                 return Results.Text(JsonSerializer.Serialize(result, Json), "application/json");
             }
         }
