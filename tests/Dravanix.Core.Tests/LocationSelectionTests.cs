@@ -263,6 +263,22 @@ namespace Dravanix.Core.Tests
             Assert.All(_scene.NextRoot.GetComponentsInChildren<Graphic>(true), graphic => Assert.True(graphic.enabled));
             Assert.True(_scene.MapButton.gameObject.activeSelf && _scene.Ready.gameObject.activeSelf);
             Assert.Null(_scene.MapButton.GetComponent<CanvasGroup>());
+
+            Set(Settings.PreRaidCharacterUiEnabled, true);
+            TestHost.Frames(1);
+            Assert.Equal("PREPARE FOR RAID", _scene.Overlay("Content/HeaderTitle").GetComponent<TMP_Text>().text);
+            Assert.False(_scene.Heading.enabled);
+            AtBase(_scene.Points["WOODS"], 20f);
+            Assert.False(_scene.Points["TERMINAL"].gameObject.activeSelf);
+            Near(FooterPoint(-675f, -414f), (Vector2)_scene.Back.position);
+            Near(new Vector2(675f, -414f), ((RectTransform)ReplacementNext.transform).anchoredPosition);
+            Assert.All(_scene.NextRoot.GetComponentsInChildren<Graphic>(true), graphic => Assert.False(graphic.enabled));
+
+            Set(Settings.PreRaidCharacterUiEnabled, false);
+            TestHost.Frames(1);
+            Assert.Null(_scene.Overlay());
+            Assert.True(_scene.Heading.enabled);
+            AtBase(_scene.Points["WOODS"]);
         }
 
         [Fact]

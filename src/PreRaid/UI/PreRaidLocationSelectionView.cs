@@ -249,7 +249,7 @@ internal sealed class PreRaidLocationSelectionView : MonoBehaviour
     }
 
     /// <summary>
-    /// Builds the overlay once. A non-null root marks the view as already presented. Heading texts
+    /// Builds the overlay while there is none; a non-null root marks it as presented. Heading texts
     /// are suppressed before the overlay is built so the native "SELECT LOCATION" text is never
     /// shown alongside the custom subtitle.
     /// </summary>
@@ -1086,11 +1086,21 @@ internal sealed class PreRaidLocationSelectionView : MonoBehaviour
 
     private void OnSettingChanged(object sender, EventArgs e)
     {
-        // Turning the feature off tears the view down; OnDestroy restores the stock screen.
+        // Turning the feature off tears the overlay down and restores the stock screen. The view
+        // stays on the screen and bound, so turning it on again presents the overlay anew.
         if (DravanixPlugin.Instance?.Settings?.PreRaidCharacterUiEnabled?.Value == false)
         {
+            OnDisable();
+            RestoreNativeLayoutTargets();
+            RestoreNativeHeadingTexts();
             Destroy(_root);
-            Destroy(this);
+            _root = null;
+            return;
+        }
+
+        if (_root == null)
+        {
+            Present();
             return;
         }
 
