@@ -279,6 +279,9 @@ namespace Dravanix.Core.Tests
             Assert.Null(_scene.Overlay());
             Assert.True(_scene.Heading.enabled);
             AtBase(_scene.Points["WOODS"]);
+            _scene.Time.anchoredPosition = new Vector2(3f, 4f);
+            Set(Settings.PreRaidLocationTimeXOffset, 5f);
+            Near(new Vector2(3f, 4f), _scene.Time.anchoredPosition);
         }
 
         [Fact]

@@ -1086,9 +1086,10 @@ internal sealed class PreRaidLocationSelectionView : MonoBehaviour
 
     private void OnSettingChanged(object sender, EventArgs e)
     {
-        // Turning the feature off tears the overlay down and restores the stock screen. The view
-        // stays on the screen and bound, so turning it on again presents the overlay anew.
-        if (DravanixPlugin.Instance?.Settings?.PreRaidCharacterUiEnabled?.Value == false)
+        // Turning the feature off tears the overlay down and restores the stock screen once. The
+        // view stays on the screen and bound, so turning it on again presents the overlay anew;
+        // while it is off, Present declines and the stock screen is left to the game.
+        if (DravanixPlugin.Instance?.Settings?.PreRaidCharacterUiEnabled?.Value == false && _root != null)
         {
             OnDisable();
             RestoreNativeLayoutTargets();
