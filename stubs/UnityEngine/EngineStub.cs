@@ -38,8 +38,9 @@ namespace UnityEngine
         public static void PostToMainThread(Action action) => _mainThreadQueue.Enqueue(action);
 
         /// <summary>
-        /// One engine frame: advances Time.frameCount, drains the main-thread queue, sends Start then Update to
-        /// active enabled MonoBehaviours, destroys objects passed to Destroy, raises Canvas.willRenderCanvases.
+        /// One engine frame: advances Time.frameCount, runs the main-thread actions queued before it, sends Start
+        /// then Update to active enabled MonoBehaviours, destroys objects passed to Destroy, raises
+        /// Canvas.willRenderCanvases.
         /// </summary>
         public static void RunFrame()
         {
@@ -60,7 +61,8 @@ namespace UnityEngine
         private static void Frame()
         {
             Time.frameCount++;
-            while (_mainThreadQueue.TryDequeue(out Action action))
+            // Only what was queued before this frame runs now; what it queues runs in the next frame.
+            for (int queued = _mainThreadQueue.Count; queued > 0 && _mainThreadQueue.TryDequeue(out Action action); queued--)
             {
                 Guard(action);
             }
