@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Dravanix.Core.Main.Utils;
 using Dravanix.Core.Networking.Models.Party;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -116,6 +117,19 @@ namespace Dravanix.Core.Tests
             s.Other.Post("party/disband");
             Wait(() => s.Manager.CurrentParty == null && Raised("Disbanded:" + partyId));
             Assert.Equal("Party disbanded.", s.Manager.LastStatusMessage);
+
+            // A party that had only invited the plug-in is disbanded: the plug-in's own party stays, on the screens too.
+            string inviting = (string)s.Other.Post("party/create")["party"]["partyId"];
+            s.Other.Post("party/invite", new { targetSessionId = A });
+            Wait(() => s.Manager.PendingInvites.Length == 1);
+            s.Manager.CreateParty();
+            Wait(() => s.Manager.CurrentParty != null && DravanixBackendUtils.GroupPlayers.Count == 1);
+            s.Other.Post("party/disband");
+            Wait(() => Raised("Disbanded:" + inviting));
+            Pump(100);
+            Assert.Empty(s.Manager.PendingInvites);
+            Assert.NotNull(s.Manager.CurrentParty);
+            Assert.Single(DravanixBackendUtils.GroupPlayers);
         }
 
         [Fact]

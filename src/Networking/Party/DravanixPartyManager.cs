@@ -113,12 +113,13 @@ namespace Dravanix.Core.Networking.Party
                 try
                 {
                     // Resync replaces the whole cache from the server, including clearing the
-                    // party when the state or party is null.
+                    // party when the state or party is null. The cache keeps its own copy of the
+                    // invites, since the server's list is walked below outside the lock.
                     PartyStateResponse state = DravanixRequestHandler.GetPartyState();
                     lock (_sync)
                     {
                         _currentParty = state?.Party;
-                        _pendingInvites = state?.PendingInvites ?? [];
+                        _pendingInvites = state?.PendingInvites?.ToList() ?? [];
                         _lastStatusMessage = _currentParty == null
                             ? "Party state synchronized."
                             : BuildPartyStatus("Party synchronized", _currentParty);
@@ -505,15 +506,18 @@ namespace Dravanix.Core.Networking.Party
                 return;
             }
 
+            DravanixPartySnapshot party;
             lock (_sync)
             {
                 // The cached party is cleared only when the disbanded id matches, so a
-                // notification about another party's invite does not drop the current party. The
-                // screens are still told there is no party.
+                // notification about another party's invite does not drop the current party, and
+                // the screens are told the party that remains.
                 if (_currentParty != null && string.Equals(_currentParty.PartyId, notification.PartyId, StringComparison.Ordinal))
                 {
                     _currentParty = null;
                 }
+
+                party = _currentParty;
 
                 _pendingInvites.RemoveAll(invite => string.Equals(invite.PartyId, notification.PartyId, StringComparison.Ordinal));
                 // A server-supplied reason replaces the default text only when it is not blank.
@@ -521,9 +525,9 @@ namespace Dravanix.Core.Networking.Party
             }
 
             DravanixGlobals.LogInfo("[Dravanix Party] " + _lastStatusMessage);
-            NativePartyPresentationBridge.QueuePartyRefresh(null);
-            PartyReadyUpBridge.QueuePartyState(null);
-            PartyReadyPortraitBridge.QueuePartyState(null);
+            NativePartyPresentationBridge.QueuePartyRefresh(party);
+            PartyReadyUpBridge.QueuePartyState(party);
+            PartyReadyPortraitBridge.QueuePartyState(party);
             DravanixEventDispatcher.DispatchEvent(new DravanixPartyDisbandedEvent(notification.PartyId));
         }
 
