@@ -913,7 +913,8 @@ internal static class NativePartyPresentationBridge
                 member?.SelectedMemberCategory ?? string.Empty,
                 StringComparer.Ordinal.GetHashCode(member?.VisualRepresentation ?? string.Empty).ToString(),
                 member != null && member.Connected ? "1" : "0",
-                member != null && member.IsLeader ? "1" : "0")));
+                member != null && member.IsLeader ? "1" : "0",
+                member != null && member.IsReady ? "1" : "0")));
     }
 
     /// <summary>
@@ -1000,17 +1001,18 @@ internal static class NativePartyPresentationBridge
                 Members = members
             };
 
+            // Only one native invite window is kept open; a new invite replaces the previous one.
+            // It is closed first, since closing forgets its party id, which may be this one.
+            if (_activeInviteWindow != null)
+            {
+                CloseNativeInviteWindow(_activeInviteWindow, _activeInvitePartyId);
+            }
+
             lock (Sync)
             {
                 // Registered before the window opens, because the window's setup resolves its
                 // invite id through this set.
                 SyntheticInvitePartyIds.Add(inviteSnapshot.PartyId);
-            }
-
-            // Only one native invite window is kept open; a new invite replaces the previous one.
-            if (_activeInviteWindow != null)
-            {
-                CloseNativeInviteWindow(_activeInviteWindow, _activeInvitePartyId);
             }
 
             application.matchmakerPlayerController.ShowInviteInGroupWindow(nativeInvite);

@@ -418,8 +418,10 @@ namespace Dravanix.Core.UI.Patches.MainMenuUI
             }
 
             // Opening Invite to group must refresh EFT's native Chat System
-            // first. Otherwise its candidate list is built from cached friends.
-            if (!_freshOpenReentry && !_freshOpenRefreshInFlight && __instance != null)
+            // first. Otherwise its candidate list is built from cached friends. A Show on the
+            // popup that is already open is no fresh open; it goes on to the redundant-show check.
+            if (!_freshOpenReentry && !_freshOpenRefreshInFlight && __instance != null
+                && !(HasOpenPanel && ReferenceEquals(_shownPanel, __instance)))
             {
                 FriendListInvitePlayerPanel targetPanel = __instance;
                 var fallbackFriends = friendsList;
