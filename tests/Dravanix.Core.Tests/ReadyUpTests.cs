@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Threading;
+using Comfort.Common;
 using Dravanix.Core.Main.Utils;
 using Dravanix.Core.Networking.Http;
 using EFT;
@@ -94,6 +96,8 @@ namespace Dravanix.Core.Tests
 
             s.Other.Post("party/ready", new { ready = true });
             Wait(() => s.Manager.CurrentParty.Members.All(m => m.IsReady));
+            Pump(100);
+            Assert.Equal(new[] { true, true }, DravanixBackendUtils.GroupPlayers.Select(row => row.GroupPlayerDataClass.IsReady));
             g.Accept.OnClick.Invoke();
             Assert.True(Warned("No headless client is available."));
             Assert.True(g.Accept.Interactable && g.Back.Interactable);
@@ -203,6 +207,18 @@ namespace Dravanix.Core.Tests
             Assert.Equal((g.Slots[1].transform.parent, g.Slots[1].transform.localPosition), (lineup[1].transform.parent, lineup[1].transform.localPosition));
             Assert.Equal(new[] { true, false, true, true }, g.Slots.Select(slot => slot._placeholder.activeSelf));
 
+            // The follower's looks change again while the lineup is being bound: the last looks are shown.
+            foreach (int level in new[] { 21, 22 })
+            {
+                string looks = Encode(new Profile { Id = "profile-b", AccountId = AccountB, Info = { Nickname = "Birch", Level = level } });
+                s.Other.Post("party/presentation", new { visualRepresentation = looks });
+                SpinWait.SpinUntil(() => s.Manager.CurrentParty.Members[1].VisualRepresentation == looks, 10000);
+                TestHost.Frames(1);
+            }
+
+            Pump(200);
+            Assert.Equal(22, Portraits(g)[1].groupPlayerViewModelClass_0.GroupPlayerDataClass.Info.Level);
+
             g.Screen.Close();
             Wait(() => Portraits(g).Length == 0);
             Assert.True(g.Center.gameObject.activeSelf);
@@ -255,6 +271,20 @@ namespace Dravanix.Core.Tests
             Wait(() => s.Manager.IsLocalLeader && g.MainButton.Interactable);
             Assert.False(IntoRaid(g).gameObject.activeSelf);
             Assert.False(g.InRaid.gameObject.activeSelf);
+
+            // The game rebuilds its menu while the lock holds: the unlock leaves the new button as the game made it.
+            g.MainButton.Interactable = false;
+            s.Manager.TransferLeadership(A);
+            Wait(() => !s.Manager.IsLocalLeader);
+            Pump(100);
+            Object.DestroyImmediate(g.Menu.gameObject);
+            MenuScreen rebuilt = Parts.Child<MenuScreen>(g.Root.transform, "MenuScreen");
+            rebuilt._mainButton = Parts.Child<DefaultUIButton>(rebuilt.transform, "MainButton", "ESCAPE FROM TARKOV");
+            Singleton<CommonUI>.Instance.MenuScreen = rebuilt;
+            s.Other.Post("party/transfer", new { targetSessionId = B });
+            Wait(() => s.Manager.IsLocalLeader);
+            Pump(100);
+            Assert.True(rebuilt._mainButton.Interactable);
         }
 
         /// <summary>Forms the party with the plug-in leading and opens the accept screen; returns the published party.</summary>

@@ -572,8 +572,9 @@ namespace Dravanix.Core.UI.Patches.MatchmakerAcceptScreen
             if (_mainButton != null && _mainButtonStateCaptured)
             {
                 _mainButton.Interactable = _mainButtonOriginalInteractable;
-                _mainButtonStateCaptured = false;
             }
+            // Cleared even when the button is gone, so the next screen's button is captured fresh.
+            _mainButtonStateCaptured = false;
             _nativeSourceSuppressedByParty = false;
             RestoreNativeSourceVisibility();
         }

@@ -33,6 +33,7 @@ namespace Dravanix.Core.UI.Patches.MatchmakerAcceptScreen
         private static bool _nativeGroupRebindInProgress;
         private static string _lastNativeGroupBindSignature;
         private static int _nativeGroupBindGeneration;
+        private static bool _nativeGroupBindRequestedDuringBind;
         internal static string BuildCurrentVisualRepresentation()
         {
             if (DravanixBackendUtils.Profile == null)
@@ -150,10 +151,15 @@ namespace Dravanix.Core.UI.Patches.MatchmakerAcceptScreen
         private static async Task RebindNativeAnimatedGroupPreviewAsync(DravanixPartySnapshot party)
         {
             // A single bind runs at a time. A request that arrives while one is in flight is
-            // dropped rather than queued. A party with fewer than two members leaves the stock
-            // solo screen as it is.
-            if (_nativeGroupRebindInProgress
-                || party?.Members == null
+            // noted, and when that bind ends the party as it is then is bound. A party with fewer
+            // than two members leaves the stock solo screen as it is.
+            if (_nativeGroupRebindInProgress)
+            {
+                _nativeGroupBindRequestedDuringBind = true;
+                return;
+            }
+
+            if (party?.Members == null
                 || party.Members.Count < 2
                 || _activeScreen == null
                 || DravanixBackendUtils.IsHeadless
@@ -421,6 +427,11 @@ namespace Dravanix.Core.UI.Patches.MatchmakerAcceptScreen
                 // The in-progress flag is cleared on every exit path, including early returns and
                 // stale-generation returns, so a later request is never blocked forever.
                 _nativeGroupRebindInProgress = false;
+                if (_nativeGroupBindRequestedDuringBind)
+                {
+                    _nativeGroupBindRequestedDuringBind = false;
+                    _ = RebindNativeAnimatedGroupPreviewAsync(DravanixPartyManager.EnsureCreated().CurrentParty);
+                }
             }
         }
 
