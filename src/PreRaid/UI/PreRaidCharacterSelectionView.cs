@@ -159,8 +159,10 @@ namespace Dravanix.Core.PreRaid.UI
                 PreRaidController.LogCharacterUiWarning(
                     "Awake postfix: presentation threw " + ex.GetType().FullName + ": " + ex.Message + "\n" + ex.StackTrace);
                 // RestoreNativeControls does nothing unless CaptureNativeState has already run, so
-                // a failure before capture leaves the controls as they were.
+                // a failure before capture leaves the controls as they were; the presentation
+                // graphics likewise.
                 view.RestoreNativeControls();
+                view.RestoreNativePresentation();
                 if (view._root != null)
                 {
                     Destroy(view._root);
@@ -3013,24 +3015,26 @@ namespace Dravanix.Core.PreRaid.UI
 
         private void RefreshCustomSelectionVisuals()
         {
+            bool pmcSelected = string.Equals(_selectedSide, "PMC", StringComparison.Ordinal);
+            bool scavSelected = string.Equals(_selectedSide, "Scav", StringComparison.Ordinal);
             if (_pmcPlateImage != null)
             {
-                _pmcPlateImage.color = GetChoicePlateColor(false);
+                _pmcPlateImage.color = GetChoicePlateColor(pmcSelected);
             }
 
             if (_pmcAccentImage != null)
             {
-                _pmcAccentImage.color = GetChoiceAccentColor(false);
+                _pmcAccentImage.color = GetChoiceAccentColor(pmcSelected);
             }
 
             if (_scavPlateImage != null)
             {
-                _scavPlateImage.color = GetChoicePlateColor(false);
+                _scavPlateImage.color = GetChoicePlateColor(scavSelected);
             }
 
             if (_scavAccentImage != null)
             {
-                _scavAccentImage.color = GetChoiceAccentColor(false);
+                _scavAccentImage.color = GetChoiceAccentColor(scavSelected);
             }
         }
 
